@@ -1,0 +1,4 @@
+using UnityEngine;
+using UnityEngine.Events;
+
+[System.Serializable] public class BasePlaneControllerEvent : UnityEvent<BasePlaneController> { }

@@ -1,0 +1,100 @@
+using UnityEngine;
+
+public class GizmoSingleAxis : MonoBehaviour
+{
+    private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+
+    [Space(10)]
+    public int layer;
+
+    [Space(10)]
+    public Collider axis;
+
+
+
+    public Vector3Event OnMove;
+
+
+
+    float distance;
+    Vector3 startDragWorldPosition;
+
+    Vector3 startPos;
+    bool dragging = false;
+
+    Vector3 lastPos;
+
+    void Start()
+    {
+        layer = LayerMask.NameToLayer("GizmoSingleAxis");
+
+        foreach (Transform t in GetComponentsInChildren<Transform>())
+        {
+            t.gameObject.layer = layer;
+        }
+
+        lastPos = transform.position;
+    }
+
+    void OnEnable()
+    {
+        lastPos = transform.position;
+    }
+
+    void Update()
+    {
+        if (Input.GetMouseButtonDown(0))
+        {
+            Ray ray = Camera.main.ScreenPointToRay(Input.mousePosition);
+            int layerindex = LayerMask.GetMask("GizmoSingleAxis");
+            if (Physics.Raycast(ray, out RaycastHit hit, float.MaxValue, layerindex))
+            {
+                if (hit.collider == axis)
+                {
+                    distance = hit.distance;
+                    startDragWorldPosition = Camera.main.ScreenToWorldPoint(new Vector3(Input.mousePosition.x, Input.mousePosition.y, distance));
+
+                    startPos = transform.position;
+                    lastPos = startPos;
+                    dragging = true;
+                }
+            }
+        }
+
+        if (dragging)
+        {
+            Vector3 v = Camera.main.ScreenToWorldPoint(new Vector3(Input.mousePosition.x, Input.mousePosition.y, distance)) - startDragWorldPosition;
+            v = Vector3.Project(v, transform.right);
+            transform.position = startPos + v;
+
+            if (Input.GetMouseButtonUp(0))
+            {
+                SetFalse();
+                return;
+            }
+
+            if (transform.position != lastPos)
+            {
+                OnMove.Invoke(transform.position - lastPos);
+                lastPos = transform.position;
+            }
+
+        }
+    }
+
+    public void Move(Vector3 pos)
+    {
+        transform.position = pos;
+        lastPos = pos;
+    }
+
+    void SetFalse()
+    {
+        dragging = false;
+    }
+
+    void OnDisable()
+    {
+        dragging = false;
+    }
+}

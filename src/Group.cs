@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class Group
+{
+    public long Id;
+    public string Name;
+
+}
