@@ -37,7 +37,6 @@ using ErrorEventArgs = WebSocketSharp.ErrorEventArgs;
 using static ApiUtils;
 using PacProxyUsage;
 using Newtonsoft.Json.Linq;
-using Assets.SurveyViewer.Scripts;
 
 /// <summary>
 /// Process-wide holder of the server settings, the Cognito session and the websocket; callers reach

@@ -5,6 +5,7 @@ public class ApiUtils
     public enum ErrorCode
     {
         OK = 0,
+        Success = OK,
         ErrorAddingDatabaseUser,
         ErrorOpeningDatabase,
         ErrorCreatingSchema,

@@ -17,7 +17,6 @@ using Assets.SurveyViewer.Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Assets.SurveyViewer.Utils;
 using Random = UnityEngine.Random;
 

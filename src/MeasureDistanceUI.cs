@@ -192,7 +192,7 @@ public class MeasureDistanceUI : MonoBehaviour
 				Debug.Log($"firstPoint current {firstPositionLocal.ToString()} secondPoint current {secondPositionLocal.ToString()}");
 				Vector3 difference = secondPositionLocal - firstPositionLocal;
 
-				if (Persistence.Instance.Settings.DisplayUnits == LengthUnit.footInches && crs.Unit != LengthUnit.unknown)
+				if (Persistence.Instance.Settings.DisplayUnits == LengthUnit.footInches && crs.Unit != LengthUnit.undefined)
 				{
 					TextDifference.text = string.Format("{0:0.000} , {1:0.000} , {2:0.000}", 
 						CrsConverter.FloatFeetToFeetInchesString(CrsConverter.ConvertUnit(crs.Unit, LengthUnit.footInches, difference.x)),
@@ -278,7 +278,7 @@ public class MeasureDistanceUI : MonoBehaviour
 			SurfacePointer.SetActive(true);
 		}
 
-        dropdownUnits.gameObject.SetActive(ViewerModel.Instance.CurrentCrs.Unit != LengthUnit.unknown);
+        dropdownUnits.gameObject.SetActive(ViewerModel.Instance.CurrentCrs.Unit != LengthUnit.undefined);
     }
 
     private class ObjectOptionData : Dropdown.OptionData

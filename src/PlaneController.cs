@@ -1,4 +1,3 @@
-using Assets.Helpers;
 using Assets.Plane;
 using Newtonsoft.Json;
 using PubSub;
@@ -10,7 +9,6 @@ using UnityEngine.Events;
 using log4net;
 using Assets.SurveyViewer.Model;
 using Assets.SurveyViewer.View;
-using Assets.SurveyViewer.CoordReferenceSystem;
 
 public class PlaneController : MonoBehaviour
 {

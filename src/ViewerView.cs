@@ -171,7 +171,7 @@ using PubSub;
                     else {
                         MainUI.SetupUI(global::MainUI.UIState.NormalMode);
                     }
-                    viewerController.HidePlanes(printScreenMode);
+                    viewerController.HidePlanes.Invoke(printScreenMode);
                     
                     if (printScreenMode == false)
                        ShowAxisIndicator();

@@ -5,7 +5,6 @@
  * each element and has Json.NET build that element as the matching subclass. Writing is not
  * supported: CanWrite is false and WriteJson throws.
  */
-using Assets.Scripts.Plane;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -9,9 +9,9 @@ using UnityEngine;
 
 namespace Assets.SurveyViewer.Utils
 {
-    public class FileUtils
+    public static class FileUtils
     {
-        public static string GetFileNameWithoutExtension(string name)
+        public static string GetFileNameWithoutExtension(this string name)
         {
             string onlyFileName = name;
 

@@ -1,4 +1,3 @@
-using Assets.Vector;
 using PubSub;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,0 +1,7 @@
+/// <summary>
+/// A saved view of the model.
+/// </summary>
+public class Chapter
+{
+    public ViewState ViewState;
+}

@@ -1,0 +1,76 @@
+/*
+ * A plane through three points picked on the model surface; each point has a GizmoPlane that
+ * drags it.
+ */
+using UnityEngine;
+
+public class ThreePointPlaneController : BasePlaneController
+{
+    public GameObject[] GizmoPlanePoints = new GameObject[3];
+
+    public ThreePointPlaneController()
+    {
+        ViewerPlane = new ThreePointPlane();
+    }
+
+    int pointIndex = 0;
+
+    protected override void AddPlanePoint(Vector3 mousePosition)
+    {
+        Ray ray = Camera.main.ScreenPointToRay(mousePosition);
+        int lm = LayerMask.GetMask("Models");
+
+        if (Physics.Raycast(ray, out RaycastHit hit, float.MaxValue, lm))
+        {
+            AddPoint(hit.point);
+        }
+    }
+
+    public void AddPoint(Vector3 point)
+    {
+        if (pointIndex < 3)
+        {
+            ViewerPlane.planePoints.Add(CrsConverter.UnityToNativeCrsPoint(point));
+
+            GameObject gizmo = GizmoPlanePoints[pointIndex];
+            gizmo.GetComponent<GizmoPlane>().OnDisableMouse.AddListener(ViewerControllerObj.DisableInput);
+            gizmo.transform.position = point;
+            gizmo.SetActive(Selected);
+
+            pointIndex++;
+
+            if (pointIndex == 3)
+            {
+                MakePlaneFromPoints();
+            }
+        }
+    }
+
+    public override void MoveNormal(Vector3 movement)
+    {
+        base.MoveNormal(movement);
+        for (int i = 0; i < GizmoPlanePoints.Length; i++)
+        {
+            GizmoPlanePoints[i].transform.position = CrsConverter.NativeCrsToUnityPoint(ViewerPlane.planePoints[i]);
+        }
+    }
+
+    public override void MovePoint(Transform transform)
+    {
+        int index = System.Array.FindIndex(GizmoPlanePoints, g => g.transform == transform);
+        if (index >= 0 && index < pointIndex)
+        {
+            ViewerPlane.planePoints[index] = CrsConverter.UnityToNativeCrsPoint(transform.position);
+            base.MovePoint(transform);
+        }
+    }
+
+    public override void SelectPlane(bool isSelected)
+    {
+        base.SelectPlane(isSelected);
+        foreach (GameObject gizmo in GizmoPlanePoints)
+        {
+            gizmo.SetActive(isSelected);
+        }
+    }
+}
