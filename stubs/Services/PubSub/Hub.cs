@@ -6,21 +6,29 @@ namespace PubSub
 {
     public class Hub
     {
-        private readonly List<KeyValuePair<Type, Action<object>>> handlers = new List<KeyValuePair<Type, Action<object>>>();
+        private class Handler
+        {
+            public Type Type;
+            public object Subscriber;
+            public Action<object> Action;
+        }
+
+        private readonly List<Handler> handlers = new List<Handler>();
 
         public static Hub Default { get; } = new Hub();
 
         public void Subscribe<T>(Action<T> handler)
         {
-            Subscribe(this, handler);
+            Subscribe(handler.Target, handler);
         }
 
-        // The subscriber is not needed: nothing here unsubscribes.
+        // A subscriber that is gone (an engine object that has been destroyed reports itself equal
+        // to null) gets no more messages.
         public void Subscribe<T>(object subscriber, Action<T> handler)
         {
             lock (handlers)
             {
-                handlers.Add(new KeyValuePair<Type, Action<object>>(typeof(T), o => handler((T)o)));
+                handlers.Add(new Handler { Type = typeof(T), Subscriber = subscriber, Action = o => handler((T)o) });
             }
         }
 
@@ -28,16 +36,18 @@ namespace PubSub
         // handlers of exactly T. Delivery is on the publishing thread.
         public void Publish<T>(T data = default)
         {
-            KeyValuePair<Type, Action<object>>[] current;
+            Handler[] current;
             lock (handlers)
             {
+                handlers.RemoveAll(h => h.Subscriber != null && h.Subscriber.Equals(null));
                 current = handlers.ToArray();
             }
             foreach (var handler in current)
             {
-                if (data == null ? handler.Key == typeof(T) : handler.Key.IsInstanceOfType(data))
+                if ((data == null ? handler.Type == typeof(T) : handler.Type.IsInstanceOfType(data))
+                    && !(handler.Subscriber != null && handler.Subscriber.Equals(null)))
                 {
-                    handler.Value(data);
+                    handler.Action(data);
                 }
             }
         }
