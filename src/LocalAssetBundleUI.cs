@@ -170,12 +170,12 @@ public class LocalAssetBundleUI : MonoBehaviour
             string source = Path.Combine(loc, id);
             if (File.Exists(source + ".annotations"))
             {
-                File.Copy(source + ".annotations", Path.Combine(Application.persistentDataPath, surveyFileId.GetFileNameWithoutExtension()) + ".annotations", true);
+                File.Copy(source + ".annotations", Path.Combine(Application.persistentDataPath, Path.GetFileNameWithoutExtension(surveyFileId)) + ".annotations", true);
             }
 
             if (File.Exists(source + ".planes"))
             {
-                File.Copy(source + ".planes", Path.Combine(Application.persistentDataPath, surveyFileId.GetFileNameWithoutExtension()) + ".planes", true);
+                File.Copy(source + ".planes", Path.Combine(Application.persistentDataPath, Path.GetFileNameWithoutExtension(surveyFileId)) + ".planes", true);
             }
 
         }
@@ -272,7 +272,7 @@ public class LocalAssetBundleUI : MonoBehaviour
         }
 
         List<Annotation> annotations = new List<Annotation>();
-        string annotationsFile = Path.Combine(Application.persistentDataPath, surveyFileId.GetFileNameWithoutExtension()) + ".annotations";
+        string annotationsFile = Path.Combine(Application.persistentDataPath, Path.GetFileNameWithoutExtension(surveyFileId)) + ".annotations";
         if (File.Exists(annotationsFile))
         {
             string annotationsJson = File.ReadAllText(annotationsFile);

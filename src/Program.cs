@@ -8,6 +8,7 @@ public static class Program
     public static void Main(string[] args)
     {
         PlayerLoop.RunInitializeOnLoadMethods(typeof(Program).Assembly);
+        Scene.Build();
         PlayerLoop.Run(Console.In, Console.Out);
         Environment.Exit(0);
     }

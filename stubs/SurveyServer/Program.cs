@@ -3,7 +3,8 @@
  *
  *   mono SurveyServer.exe DATA_FOLDER [--port N] [--wss-port N] [--cert FILE.pfx --cert-password P] [--verbose]
  *
- * It binds to 127.0.0.1 only (a port of 0 or none: a free one), prints on standard output
+ * It answers this machine only (a port of 0 or none: a free one); its HTTP side takes any host
+ * name, so that it can also be the proxy that a PAC script names for the API host. It prints
  *   api http://127.0.0.1:PORT/v2
  *   wss wss://127.0.0.1:PORT/
  * and runs until standard input closes or the process is killed. Without --cert it makes a
@@ -81,7 +82,7 @@ namespace SurveyServer
             webSocketServer.Start();
 
             var http = new HttpListener();
-            http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            http.Prefixes.Add("http://*:" + port + "/");
             http.Start();
             new Thread(() => Serve(http)) { IsBackground = true }.Start();
 
@@ -160,6 +161,11 @@ namespace SurveyServer
         {
             try
             {
+                if (!IPAddress.IsLoopback(context.Request.RemoteEndPoint.Address))
+                {
+                    Reply(context, 403, "text/plain", new byte[0]);
+                    return;
+                }
                 string path = context.Request.Url.AbsolutePath.TrimEnd('/');
                 string command = path.Substring(path.LastIndexOf('/') + 1);
                 if (path.StartsWith("/files/"))

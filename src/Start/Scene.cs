@@ -1,0 +1,316 @@
+/*
+ * The scene, built in code as Unity would load it from the scene file: the main camera, the viewer
+ * object with its controllers, the rotation-origin marker, the axis indicator and the UI canvas with
+ * its panels, connected to each other as the scene connects them. UiFactory makes each panel's own
+ * controls; dialogs start hidden, each on its own panel object.
+ */
+using Assets.SurveyViewer.Server;
+using Assets.SurveyViewer.View;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+using UnityEngine.UI.Extensions;
+
+public static class Scene
+{
+    static Transform canvas;
+    static Enabler enabler;
+
+    public static void Build()
+    {
+        Prefabs.Register();
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        camera.transform.position = new Vector3(0f, 1f, -10f);
+        var marker = Prefabs.Shape(null, "RotationOriginMarker", false);
+        marker.transform.localScale = Vector3.one * 0.1f;
+        var axes = new GameObject("AxisIndicator").AddComponent<AxesIndicator>();
+        axes.myCamera = camera;
+
+        // Inactive until every reference is set: ViewerView's Awake needs its PowerController.
+        var viewer = new GameObject("Viewer");
+        viewer.SetActive(false);
+        var vc = viewer.AddComponent<ViewerController>();
+        var view = viewer.AddComponent<ViewerView>();
+        enabler = viewer.AddComponent<Enabler>();
+        var planes = viewer.AddComponent<PlaneController>();
+        var annotations = viewer.AddComponent<AnnotationController>();
+        var cache = viewer.AddComponent<AssetCache>();
+        viewer.AddComponent<WebsocketMessageHandler>();
+        viewer.AddComponent<GlobalErrorHandler>();
+        var power = viewer.AddComponent<PowerController>();
+        var popupMenu = viewer.AddComponent<PopupMenuController>();
+        var plot = viewer.AddComponent<Plot3dPoly>();
+        var exit = viewer.AddComponent<Exit>();
+
+        var ui = UiFactory.NewCanvas();
+        canvas = ui.transform;
+        var annotationParent = new GameObject("Annotations", typeof(RectTransform)).transform;
+        annotationParent.SetParent(canvas, false);
+        Place(UiFactory.Panel<InfoPanel>(canvas, "PanelInfo"), 0.5f, 0f, 400f, 50f);
+        var title = UiFactory.Panel<GetVersion>(canvas, "PanelTitle");
+        Place(title, 0.5f, 1f, 400f, 80f);
+        var heading = UiFactory.Control<Text>(title.transform, "HeadingText");
+        Place(heading, 0.5f, 0f, 380f, 30f).anchoredPosition = new Vector2(0f, 10f);
+        var main = UiFactory.Panel<MainUI>(canvas, "PanelMain");
+        Place(main, 1f, 1f);
+        main.PanelTitle = title.gameObject;
+        main.AxisIndicator = axes.gameObject;
+
+        var display = Toolbar<PanelDisplayUI>("PanelDisplay", true);
+        display.ToggleOrthographicCamera.onValueChanged.AddListener(on => display.OnOrthoCameraChanged(display.ToggleOrthographicCamera));
+        display.SliderNormalMix.onValueChanged.AddListener(display.OnNormalSliderChanged);
+        display.ButtonSetOrthoHeight.onClick.AddListener(display.OnSetButtonClicked);
+        Return(display.InputOrthoHeight, display.OnSetButtonClicked);
+        var settings = Toolbar<PanelSettingsUi>("PanelSettings", false);
+        settings.dropdownUnits.onValueChanged.AddListener(settings.OnUnitSelected);
+        settings.DropdownClipFormat.onValueChanged.AddListener(settings.OnClipFormatSelected);
+        settings.ToggleAutoMode.onValueChanged.AddListener(on => settings.OnAutohideToolbarChanged(settings.ToggleAutoMode));
+
+        var instructions = Dialog<PanelInstructionsUI>("PanelInstructions");
+        instructions.Panel = instructions.gameObject;
+        instructions.ButtonManual = NewButton(instructions.transform, "ButtonManual", instructions.OpenWebManual, 0).gameObject;
+        instructions.ButtonEmail = NewButton(instructions.transform, "ButtonEmail", instructions.OnEmailSupport, 1).gameObject;
+        main.PanelInstructions = instructions.gameObject;
+
+        var question = Dialog<QuestionUI>("PanelQuestion");
+        question.enabler = enabler;
+        question.Panel = question.gameObject;
+        question.okText = Label(question.OK, question.okText);
+        question.cancelText = Label(question.Cancel, question.cancelText);
+        question.OK.onClick.AddListener(question.OnOkClicked);
+        question.Cancel.onClick.AddListener(question.OnCancelClicked);
+
+        var enterText = Dialog<EnterTextUI>("PanelEnterText");
+        enterText.enabler = enabler;
+        enterText.Panel = enterText.gameObject;
+        enterText.OK.onClick.AddListener(enterText.OnOkClicked);
+        enterText.Cancel.onClick.AddListener(enterText.OnCancelClicked);
+        Return(enterText.Text, enterText.OnOkClicked);
+
+        var savePoint = Dialog<SavePointUI>("PanelSavePoint");
+        savePoint.enabler = enabler;
+        savePoint.Panel = savePoint.gameObject;
+
+        var crsEdit = Dialog<CrsEditUI>("PanelEditParentCrs");
+        crsEdit.enabler = enabler;
+        crsEdit.panelEditCrsUi = crsEdit.gameObject;
+        Tab(crsEdit.inputCrsTitle, crsEdit.inputCrsNotes);
+
+        var stepsEdit = Dialog<CrsEditTransformStepsUI>("PanelEditTransform");
+        stepsEdit.enabler = enabler;
+        stepsEdit.panelCrsUi = stepsEdit.gameObject;
+        Lists(stepsEdit.listTransforms, stepsEdit.listAvailableTransforms, stepsEdit.OnTransformAdded, stepsEdit.OnTransformDropped);
+
+        var crsAndSteps = Dialog<CrsEditCrsAndTransformUI>("PanelEditCrs");
+        crsAndSteps.enabler = enabler;
+        crsAndSteps.panelCrsUi = crsAndSteps.gameObject;
+        Lists(crsAndSteps.listTransforms, crsAndSteps.listAvailableTransforms, crsAndSteps.OnTransformAdded, crsAndSteps.OnTransformDropped);
+        Tab(crsAndSteps.inputCrsTitle, crsAndSteps.inputCrsNotes);
+
+        var manage = Dialog<CrsManageUI>("PanelManageCrs");
+        manage.panelCrsUi = manage.gameObject;
+        manage.enabler = enabler;
+        manage.questionUI = question;
+        manage.crsEditUI = crsEdit;
+        manage.crsEditTransformStepsUI = stepsEdit;
+        manage.dropdownSurveys.onValueChanged.AddListener(manage.OnSurveySelected);
+        manage.dropdownModels.onValueChanged.AddListener(manage.OnModelSelected);
+        manage.dropdownParentCrss.onValueChanged.AddListener(manage.OnParentCrsSelected);
+        manage.dropdownChildCrss.onValueChanged.AddListener(manage.OnChildCrsSelected);
+        manage.buttonEditParentCrs.onClick.AddListener(manage.OnEditParentCrsButtonPress);
+        manage.buttonNewTransform.onClick.AddListener(manage.OnNewTransformButtonPress);
+        manage.buttonEditTransform.onClick.AddListener(manage.OnEditTransformButtonPress);
+        manage.buttonDeleteTransform.onClick.AddListener(manage.OnDeleteTransformButtonPress);
+        manage.buttonNewChildCrs.onClick.AddListener(manage.OnNewChildCrsButtonPress);
+        manage.buttonEditChildCrs.onClick.AddListener(manage.OnEditChildCrsButtonPress);
+        manage.buttonDeleteChildCrs.onClick.AddListener(manage.OnDeleteChildCrsButtonPress);
+        manage.buttonUpload.onClick.AddListener(manage.OnUploadChanges);
+        manage.buttonClose.onClick.AddListener(manage.OnClose);
+        manage.ImageBusy.gameObject.SetActive(false);
+
+        var crs = Dialog<CrsUI>("PanelCrs");
+        crs.enabler = enabler;
+        crs.viewerView = view;
+        crs.crsEditCrsAndTransformUI = crsAndSteps;
+        crs.panelCrsUi = crs.gameObject;
+        crs.questionUI = question;
+        crs.panelEdit = new GameObject("PanelEdit", typeof(RectTransform));
+        crs.panelEdit.transform.SetParent(crs.transform, false);
+        crs.dropdownCRS.onValueChanged.AddListener(crs.OnCrsSelected);
+        crs.buttonEdit.onClick.AddListener(crs.OnButtonEditClicked);
+        crs.buttonNew.onClick.AddListener(crs.OnButtonNewClicked);
+        crs.buttonDelete.onClick.AddListener(crs.OnButtonDeleteClicked);
+        crs.buttonLock.onClick.AddListener(crs.OnLock);
+        crs.buttonUnlock.onClick.AddListener(crs.OnUnlock);
+        crs.imageItemLocked.gameObject.SetActive(false);
+
+        var local = Dialog<LocalAssetBundleUI>("PanelLocalSurveys");
+        local.viewerController = vc;
+        local.panelLocalAssetBundles = local.gameObject;
+        local.headingText = heading;
+        local.enabler = enabler;
+        local.progressBar.gameObject.SetActive(false);
+        local.previousBundles.onValueChanged.AddListener(i => local.SetModelIdFromPreviousDropdown());
+        local.loadButton.onClick.AddListener(local.OnLoad);
+        local.closeButton.onClick.AddListener(local.HidePanel);
+
+        // MeasureDistanceUI watches for points while its panel shows, so it sits on the panel's parent.
+        var measure = UiFactory.Panel<MeasureDistanceUI>(canvas, "MeasureDistance");
+        measure.GetComponent<Image>().enabled = false;
+        var measurePanel = UiFactory.Panel<Image>(measure.transform, "PanelMeasure");
+        foreach (Transform t in measure.transform)
+            if (t != measurePanel.transform)
+                t.SetParent(measurePanel.transform, false);
+        Place(measure, 0f, 1f);
+        Drag(measurePanel);
+        measurePanel.gameObject.SetActive(false);
+        measure.Panel = measurePanel.gameObject;
+        measure.ViewerView = view;
+        measure.ViewerController = vc;
+        measure.FirstPointColour = Color.red;
+        measure.SecondPointColour = Color.green;
+        measure.dropdownUnits.onValueChanged.AddListener(measure.OnUnitSelected);
+
+        var context = UiFactory.Panel<PanelPlaneContextUI>(canvas, "PanelPlaneContext");
+        Place(context, 0f, 1f, 180f, 146f);
+        context.PanelContext = context.gameObject;
+        NewButton(context.transform, "ToggleClippingPlane", popupMenu.ToggleClippingPlane, 0);
+        NewButton(context.transform, "FlipClippingPlane", popupMenu.FlipClippingPlane, 1);
+        NewButton(context.transform, "DuplicatePlane", popupMenu.DuplicatePlane, 2);
+        NewButton(context.transform, "DeletePlane", popupMenu.DeletePlane, 3);
+        context.gameObject.SetActive(false);
+
+        vc.annotationController = annotations;
+        vc.planeController = planes;
+        vc.enabler = enabler;
+        vc.HidePlanes = new BoolEvent();
+        vc.HidePlanes.AddListener(planes.HidePlanes);
+        vc.savePointUI = savePoint;
+        vc.viewerView = view;
+        vc.OnDirty = new UnityEvent();
+        vc.UiCanvas = ui;
+        vc.rootCanvas = ui.gameObject;
+        vc.crsUi = crs;
+        vc.crsManageUi = manage;
+        vc.PlaneMaterial = new Material(Shader.Find("Standard"));
+        view.rotationOriginMarker = marker;
+        view.viewerController = vc;
+        view.MainUI = main;
+        view.enabler = enabler;
+        view.canvas = ui.gameObject;
+        view.axisIndicator = axes.gameObject;
+        view.PowerController = power;
+        view.HeadingText = heading;
+        view.cursorRotate = view.cursorDrag = view.cursorPlane = new Texture2D(32, 32);
+        enabler.viewerController = vc;
+        enabler.popupMenuController = popupMenu;
+        enabler.planeController = planes;
+        enabler.annotationController = annotations;
+        planes.viewerController = vc;
+        annotations.annotationParent = annotationParent;
+        annotations.enabler = enabler;
+        annotations.viewerController = vc;
+        annotations.plot3dPoly = plot;
+        cache.viewerController = vc;
+        popupMenu.enabler = enabler;
+        popupMenu.planeController = planes;
+        popupMenu.panelPlaneContextUI = context;
+        plot.material = new Material(Shader.Find("Standard"));
+        plot.viewerController = vc;
+        main.ButtonLoadLocal.onClick.AddListener(local.ShowPanel);
+        main.ButtonInstructions.onClick.AddListener(instructions.ShowPanel);
+        main.ButtonQuit.onClick.AddListener(exit.Quit);
+        main.ButtonCrs.onClick.AddListener(vc.SelectCrs);
+
+        // A copy with surveys beside it is a standalone viewer; otherwise the user signs in.
+        Customiser.Instance.LocalMode = AssetCache.GetStandaloneAssetBundleMetas().Count > 0;
+        if (Persistence.Instance.DbSystemInfo == null)
+            Persistence.Instance.DbSystemInfo = new DbSystemInfo();
+        main.SetupUI(Customiser.Instance.LocalMode ? MainUI.UIState.NormalMode : MainUI.UIState.Login);
+        viewer.SetActive(true);
+    }
+
+    static RectTransform Place(Component c, float x, float y, float width = 0f, float height = 0f)
+    {
+        var rt = (RectTransform)c.transform;
+        rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(x, y);
+        rt.anchoredPosition = Vector2.zero;
+        if (width > 0f)
+            rt.sizeDelta = new Vector2(width, height);
+        return rt;
+    }
+
+    // A hidden dialog at the top left that the pointer can drag, keeping its place in the settings.
+    static T Dialog<T>(string name) where T : Component
+    {
+        var panel = UiFactory.Panel<T>(canvas, name);
+        Place(panel, 0f, 1f);
+        Drag(panel);
+        panel.gameObject.SetActive(false);
+        return panel;
+    }
+
+    static void Drag(Component panel)
+    {
+        var drag = panel.gameObject.AddComponent<DragPanel>();
+        drag.enabler = enabler;
+        drag.StorePosition = drag.StoreSize = true;
+    }
+
+    // A panel 200 wide at the left or right edge, out of the screen until its toolbar opens it.
+    static T Toolbar<T>(string name, bool left) where T : Component
+    {
+        var panel = UiFactory.Panel<T>(canvas, name);
+        var rt = (RectTransform)panel.transform;
+        foreach (RectTransform control in rt)
+            control.sizeDelta = new Vector2(180f, control.sizeDelta.y);
+        rt.sizeDelta = new Vector2(200f, 600f);
+        rt.anchorMin = rt.anchorMax = new Vector2(left ? 0f : 1f, 0.2f);
+        rt.pivot = Vector2.zero;
+        rt.anchoredPosition = new Vector2(left ? -200f : 0f, 0f);
+        var bar = panel.gameObject.AddComponent<PanelToolbarUI>();
+        bar.LeftPosition = left;
+        bar.Panel = panel.gameObject;
+        bar.PanelRect = rt;
+        bar.ButtonsModelEdit = new Button[0];
+        bar.ButtonOpenClose = UiFactory.Control<Button>(rt, "ButtonOpenClose");
+        ((RectTransform)bar.ButtonOpenClose.transform).sizeDelta = new Vector2(30f, 30f);
+        bar.ButtonText = bar.ButtonOpenClose.GetComponentInChildren<Text>();
+        bar.ButtonOpenClose.onClick.AddListener(bar.OnButtonOpenClose);
+        return panel;
+    }
+
+    static Button NewButton(Transform parent, string name, UnityAction action, int row)
+    {
+        var button = UiFactory.Control<Button>(parent, name);
+        Place(button, 0f, 1f).anchoredPosition = new Vector2(10f, -10f - 34f * row);
+        button.onClick.AddListener(action);
+        return button;
+    }
+
+    // The button's own caption takes the place of the separate text made for the field.
+    static Text Label(Button button, Text made)
+    {
+        Object.DestroyImmediate(made.gameObject);
+        return button.GetComponentInChildren<Text>(true);
+    }
+
+    static void Return(InputField input, UnityAction action)
+    {
+        var onReturn = input.gameObject.AddComponent<OnReturn>();
+        onReturn.OnReturnPressed = new UnityEvent();
+        onReturn.OnReturnPressed.AddListener(action);
+    }
+
+    static void Tab(InputField input, InputField next) => input.gameObject.AddComponent<TabToNext>().nextInput = next;
+
+    // Rows are dragged from the palette (which keeps its own) into the list, reordered, or dragged out.
+    static void Lists(ReorderableList list, ReorderableList palette, UnityAction<ReorderableList.ReorderableListEventStruct> added,
+        UnityAction<ReorderableList.ReorderableListEventStruct> dropped)
+    {
+        list.OnElementAdded.AddListener(added);
+        list.OnElementDropped.AddListener(dropped);
+        palette.CloneDraggedObject = true;
+        palette.IsDropable = false;
+    }
+}
