@@ -21,6 +21,13 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
 
+        // A new scene (PlayerLoop.Reset) starts with no log listeners, as a new player does.
+        internal static void ResetLogListeners()
+        {
+            logMessageReceived = null;
+            logMessageReceivedThreaded = null;
+        }
+
         static string persistent, version_;
 
         public static string persistentDataPath

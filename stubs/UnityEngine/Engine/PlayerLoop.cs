@@ -237,6 +237,7 @@ namespace UnityEngine
             Resources.Reset();
             AssetBundle.UnloadAllAssetBundles(false);
             Shader.Reset();
+            Application.ResetLogListeners();
             GUIUtility.systemCopyBuffer = "";
         }
 
