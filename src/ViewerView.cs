@@ -71,7 +71,7 @@ using PubSub;
         float normalMix = 0f;
 
         bool printScreenMode;
-        bool showAnnotations;
+        bool showAnnotations = true;
 
         public CursorType DefaultCursor;
 

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using Assets.SurveyViewer.View;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ZenFulcrum.EmbeddedBrowser;
 
@@ -68,6 +69,52 @@ public static class Prefabs
         Shape(pointer.transform, "Marker", false).transform.localScale = Vector3.one * 0.1f;
         Add(pointer);
         Add(Child(shelf, "AnnotationLine", true).AddComponent<LineRenderer>()).enabled = false;
+        Add(AnnotationMarker());
+    }
+
+    // An annotation's marker: its button on the point, the hover label above it and the notes
+    // (title and browser) beside it; wholePanel spans the button and the notes.
+    static AnnotationObject AnnotationMarker()
+    {
+        var go = new GameObject("Annotation", typeof(RectTransform));
+        go.transform.SetParent(shelf, false);
+        ((RectTransform)go.transform).sizeDelta = new Vector2(30f, 30f);
+        var marker = go.AddComponent<AnnotationObject>();
+        var whole = (RectTransform)new GameObject("wholePanel", typeof(RectTransform)).transform;
+        whole.SetParent(go.transform, false);
+        Size(whole, 0f, 0.5f, -15f, 0f, 435f, 300f);
+        var button = UiFactory.Control<Button>(go.transform, "panelButton");
+        Size(button.transform, 0.5f, 0.5f, 0f, 0f, 30f, 30f);
+        button.onClick.AddListener(marker.OnClick);
+        var hover = new EventTrigger.Entry { eventID = EventTriggerType.PointerEnter };
+        hover.callback.AddListener(data => marker.OnHoverEnter());
+        button.gameObject.AddComponent<EventTrigger>().triggers.Add(hover);
+        var hoverPanel = UiFactory.Control<Image>(go.transform, "panelHover");
+        Size(hoverPanel.transform, 0.5f, 0f, 0f, 35f, 200f, 30f);
+        var notes = UiFactory.Control<Image>(go.transform, "panelNotes");
+        Size(notes.transform, 0f, 0.5f, 20f, 0f, 400f, 300f);
+        marker.panelButton = button.gameObject;
+        marker.button = button.GetComponent<Image>();
+        marker.textButton = button.GetComponentInChildren<Text>(true);
+        marker.panelHover = hoverPanel.gameObject;
+        marker.textHover = UiFactory.Control<Text>(hoverPanel.transform, "textHover");
+        marker.panelNotes = notes.gameObject;
+        marker.textTitle = UiFactory.Control<Text>(notes.transform, "textTitle");
+        Size(marker.textTitle.transform, 0.5f, 1f, 0f, -20f, 380f, 30f);
+        marker.browser = Browser(notes);
+        Size(marker.browser.transform, 0.5f, 0f, 0f, 10f, 380f, 250f);
+        marker.wholePanel = whole;
+        hoverPanel.gameObject.SetActive(false);
+        notes.gameObject.SetActive(false);
+        return marker;
+    }
+
+    static void Size(Transform t, float anchorX, float anchorY, float x, float y, float width, float height)
+    {
+        var rt = (RectTransform)t;
+        rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(anchorX, anchorY);
+        rt.anchoredPosition = new Vector2(x, y);
+        rt.sizeDelta = new Vector2(width, height);
     }
 
     static T Add<T>(T prefab) where T : Component

@@ -8,6 +8,7 @@ using Assets.SurveyViewer.Server;
 using Assets.SurveyViewer.View;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
 
@@ -154,6 +155,34 @@ public static class Scene
         local.loadButton.onClick.AddListener(local.OnLoad);
         local.closeButton.onClick.AddListener(local.HidePanel);
 
+        var remote = Dialog<AssetBundleUI>("PanelSurveys");
+        remote.assetCache = cache;
+        remote.panelAssetBundles = remote.gameObject;
+        Object.DestroyImmediate(remote.headingText.gameObject);
+        remote.headingText = heading;
+        remote.enabler = enabler;
+        remote.progressBar.gameObject.SetActive(false);
+        remote.dropdownSurveys.onValueChanged.AddListener(remote.OnSurveySelected);
+        remote.loadButton.onClick.AddListener(remote.OnLoad);
+        remote.cancelButton.onClick.AddListener(remote.OnCancel);
+        remote.closeButton.onClick.AddListener(remote.HidePanel);
+
+        // Shown at the first frame: its Start signs in, or hides it in a standalone copy.
+        var login = UiFactory.Panel<LoginUI>(canvas, "PanelLogin");
+        Place(login, 0.5f, 0.5f);
+        login.mainUI = main;
+        login.enabler = enabler;
+        login.viewerController = vc;
+        login.assetCache = cache;
+        login.panelLogin = login.gameObject;
+        login.buttonSignIn.onClick.AddListener(login.OnSignIn);
+        login.buttonForgotPassword.onClick.AddListener(login.OnForgotPassword);
+        login.buttonClose.onClick.AddListener(login.HidePanel);
+        login.buttonPasswordOK.onClick.AddListener(login.OnPasswordOK);
+        login.buttonPasswordCancel.onClick.AddListener(login.OnPasswordCancel);
+        Tab(login.inputUsername, login.inputPassword);
+        Return(login.inputPassword, login.OnSignIn);
+
         // MeasureDistanceUI watches for points while its panel shows, so it sits on the panel's parent.
         var measure = UiFactory.Panel<MeasureDistanceUI>(canvas, "MeasureDistance");
         measure.GetComponent<Image>().enabled = false;
@@ -180,6 +209,80 @@ public static class Scene
         NewButton(context.transform, "DeletePlane", popupMenu.DeletePlane, 3);
         context.gameObject.SetActive(false);
 
+        var picker = UiFactory.Panel<ColorPicker>(canvas, "PanelColourPicker");
+        Place(picker, 1f, 0f, 400f, 50f);
+        picker.gameObject.SetActive(false);
+        // The annotation editor watches for clicks on the model while its panel shows, so it sits on
+        // the panel's parent. The made controls fill two columns of the panel, the third holds the rest.
+        var editor = UiFactory.Panel<AnnotationShapeEditor>(canvas, "AnnotationEditor");
+        editor.GetComponent<Image>().enabled = false;
+        var editorPanel = UiFactory.Panel<Image>(editor.transform, "PanelAnnotationEditor");
+        foreach (Transform t in editor.transform)
+            if (t != editorPanel.transform)
+                t.SetParent(editorPanel.transform, false);
+        Place(editor, 0f, 1f, 1200f, 600f);
+        Place(editorPanel, 0f, 1f, 1200f, 600f);
+        Drag(editorPanel);
+        editorPanel.gameObject.SetActive(false);
+        editor.PanelAnnotationEditor = editorPanel.gameObject;
+        editor.viewerController = vc;
+        editor.EnterTextUI = enterText;
+        editor.picker = picker;
+        editor.OnLoadFileOk = new StringEvent();
+        editor.ButtonEditShapeText = Label(editor.buttonEditShape, editor.ButtonEditShapeText);
+        Object.DestroyImmediate(editor.ButtonSync.gameObject);
+        Object.DestroyImmediate(editor.ButtonLoad.gameObject);
+        editor.ButtonSync = editor.buttonUpload;
+        editor.ButtonLoad = editor.buttonLoad;
+        Column(NewButton(editorPanel.transform, "ButtonAddAnnotation", editor.AddAnnotation, 0));
+        Column(NewButton(editorPanel.transform, "ButtonClose", () => editor.Show(false), 1));
+        editor.PanelTextColour = Swatch(editorPanel, "PanelTextColour", editor.SetAnnotationForegroundColour, 2);
+        editor.PanelLabelColour = Swatch(editorPanel, "PanelLabelColour", editor.SetAnnotationBackgroundColour, 3);
+        editor.PanelShapeColour = Swatch(editorPanel, "PanelShapeColour", editor.SetShapeColour, 4);
+        var advanced = UiFactory.Control<Image>(editorPanel.transform, "PanelAdvancedShapeOptions");
+        Place(advanced, 0f, 1f, 380f, 146f).anchoredPosition = new Vector2(810f, -180f);
+        int row = 0;
+        foreach (var input in new[] { editor.InputSegmentLength, editor.InputProjectionDistance, editor.InputMaxExtraTriangles })
+        {
+            input.transform.SetParent(advanced.transform, false);
+            Place(input, 0f, 1f, 360f, 30f).anchoredPosition = new Vector2(10f, -10f - 34f * row++);
+        }
+        NewButton(advanced.transform, "ButtonCloseAdvanced", editor.CloseAdvanced, 3);
+        advanced.gameObject.SetActive(false);
+        editor.PanelAdvancedShapeOptions = advanced.gameObject;
+        editor.ImageBusy.gameObject.SetActive(false);
+        editor.imagePadlock.gameObject.SetActive(false);
+        editor.imageItemLocked.gameObject.SetActive(false);
+        editor.ButtonSetAnnotationPosition.onClick.AddListener(editor.ToggleSetAnnotationPosition);
+        editor.DropdownAnnotations.onValueChanged.AddListener(editor.OnAnnotationChanged);
+        editor.DropdownShapes.onValueChanged.AddListener(editor.OnShapeChanged);
+        editor.InputAnnotationLabel.onValueChanged.AddListener(editor.SetAnnotationLabel);
+        editor.InputAnnotationHover.onValueChanged.AddListener(editor.SetAnnotationHover);
+        editor.InputAnnotationHtml.onValueChanged.AddListener(editor.SetAnnotationHtml);
+        editor.InputAnnotationUrl.onValueChanged.AddListener(editor.SetAnnotationUrl);
+        editor.InputLineThickness.onValueChanged.AddListener(editor.SetLineThickness);
+        editor.InputHoverDistance.onValueChanged.AddListener(editor.SetHoverDistance);
+        editor.InputSegmentLength.onValueChanged.AddListener(editor.SetSegmentLength);
+        editor.InputProjectionDistance.onValueChanged.AddListener(editor.SetProjectionDistance);
+        editor.InputMaxExtraTriangles.onValueChanged.AddListener(editor.SetMaxExtraTriangles);
+        editor.ToggleIsClosed.onValueChanged.AddListener(editor.SetIsClosed);
+        editor.ToggleIsFilled.onValueChanged.AddListener(editor.SetIsFilled);
+        editor.ToggleFitToSurface.onValueChanged.AddListener(editor.SetFitToSurface);
+        editor.ToggleOnlyShowShapesBeingEdited.onValueChanged.AddListener(editor.SetOnlyShowShapesBeingEdited);
+        editor.ButtonAdvanced.onClick.AddListener(editor.ShowAdvanced);
+        editor.buttonLock.onClick.AddListener(editor.OnLock);
+        editor.buttonUnlock.onClick.AddListener(editor.OnUnlock);
+        editor.buttonDelete.onClick.AddListener(editor.DeleteAnnotation);
+        editor.buttonAddShape.onClick.AddListener(editor.AddShape);
+        editor.buttonDeleteShape.onClick.AddListener(editor.DeleteShape);
+        editor.buttonDeleteLastPoint.onClick.AddListener(editor.DeletePoint);
+        editor.buttonEditShape.onClick.AddListener(editor.ToggleShapeAddPoints);
+        editor.buttonUpload.onClick.AddListener(editor.SyncWithServer);
+        editor.buttonSave.onClick.AddListener(editor.SaveAnnotations);
+        editor.buttonLoad.onClick.AddListener(editor.LoadFile);
+        main.ButtonEditAnnotations.onClick.AddListener(editor.ToggleAnnotationEditor);
+        vc.AnnotationEditPanel = editorPanel.gameObject;
+
         vc.annotationController = annotations;
         vc.planeController = planes;
         vc.enabler = enabler;
@@ -192,6 +295,7 @@ public static class Scene
         vc.rootCanvas = ui.gameObject;
         vc.crsUi = crs;
         vc.crsManageUi = manage;
+        vc.assetBundleUI = remote;
         vc.PlaneMaterial = new Material(Shader.Find("Standard"));
         view.rotationOriginMarker = marker;
         view.viewerController = vc;
@@ -211,6 +315,7 @@ public static class Scene
         annotations.enabler = enabler;
         annotations.viewerController = vc;
         annotations.plot3dPoly = plot;
+        annotations.annotationPrefab = (GameObject)Resources.Load("Annotation");
         cache.viewerController = vc;
         popupMenu.enabler = enabler;
         popupMenu.planeController = planes;
@@ -221,6 +326,10 @@ public static class Scene
         main.ButtonInstructions.onClick.AddListener(instructions.ShowPanel);
         main.ButtonQuit.onClick.AddListener(exit.Quit);
         main.ButtonCrs.onClick.AddListener(vc.SelectCrs);
+        main.ButtonLoadRemote.onClick.AddListener(remote.ShowPanel);
+        main.ButtonLogin.onClick.AddListener(login.ShowPanel);
+        main.ButtonLogout.onClick.AddListener(login.Logout);
+        main.ButtonGoOnline.onClick.AddListener(login.GoOnline);
 
         // A copy with surveys beside it is a standalone viewer; otherwise the user signs in.
         Customiser.Instance.LocalMode = AssetCache.GetStandaloneAssetBundleMetas().Count > 0;
@@ -293,6 +402,25 @@ public static class Scene
     {
         Object.DestroyImmediate(made.gameObject);
         return button.GetComponentInChildren<Text>(true);
+    }
+
+    // Into the third column of the annotation editor, at the row it was given.
+    static RectTransform Column(Component c)
+    {
+        var rt = (RectTransform)c.transform;
+        rt.anchoredPosition = new Vector2(810f, rt.anchoredPosition.y);
+        return rt;
+    }
+
+    // A colour sample that opens the picker when clicked.
+    static GameObject Swatch(Component panel, string name, UnityAction pick, int row)
+    {
+        var swatch = UiFactory.Control<Image>(panel.transform, name);
+        Place(swatch, 0f, 1f).anchoredPosition = new Vector2(810f, -10f - 34f * row);
+        var click = new EventTrigger.Entry();
+        click.callback.AddListener(data => pick());
+        swatch.gameObject.AddComponent<EventTrigger>().triggers.Add(click);
+        return swatch.gameObject;
     }
 
     static void Return(InputField input, UnityAction action)

@@ -1,7 +1,9 @@
 // Stand-in for the HSVPicker asset's ColorPicker: holds the current colour and raises
-// onColourChanged when it is set.
+// onColourChanged when it is set; its hex field (RRGGBBAA) shows the colour and sets it when edited,
+// as the picker's own controls do.
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.UI;
 
 public class ColorPicker : MonoBehaviour
 {
@@ -12,6 +14,7 @@ public class ColorPicker : MonoBehaviour
     private Color currentColor = Color.white;
 
     public ColorChangedEvent onColourChanged = new ColorChangedEvent();
+    public InputField Hex;
 
     public Color CurrentColor
     {
@@ -19,7 +22,21 @@ public class ColorPicker : MonoBehaviour
         set
         {
             currentColor = value;
+            if (Hex != null)
+                Hex.text = ColorUtility.ToHtmlStringRGBA(value);
             onColourChanged.Invoke(value);
         }
+    }
+
+    void Awake()
+    {
+        if (Hex != null)
+            Hex.onEndEdit.AddListener(OnHexEdited);
+    }
+
+    void OnHexEdited(string hex)
+    {
+        if (ColorUtility.TryParseHtmlString("#" + hex, out Color colour))
+            CurrentColor = colour;
     }
 }

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine.Events;
 
 namespace UnityEngine
@@ -151,6 +152,8 @@ namespace UnityEngine
                     return map.TryGetValue(o, out var m) ? m : o;
                 case UnityEventBase e:
                     return e.CloneRemapped(map);
+                case EventSystems.EventTrigger.Entry e:
+                    return new EventSystems.EventTrigger.Entry { eventID = e.eventID, callback = (EventSystems.EventTrigger.TriggerEvent)e.callback.CloneRemapped(map) };
                 case Array a:
                     var arr = (Array)a.Clone();
                     for (int i = 0; i < arr.Length; i++)
@@ -169,7 +172,13 @@ namespace UnityEngine
         {
             if (map != null && d.Target is Object o && map.TryGetValue(o, out var m))
                 return Delegate.CreateDelegate(d.GetType(), m, d.Method);
-            return d;
+            // A lambda's captured objects of the copied hierarchy are bound to their copies too.
+            if (map == null || d.Target == null || d.Target is Object || !d.Target.GetType().IsDefined(typeof(CompilerGeneratedAttribute), false))
+                return d;
+            var closure = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(d.Target, null);
+            foreach (var f in closure.GetType().GetFields())
+                f.SetValue(closure, RemapValue(f.GetValue(closure), map));
+            return Delegate.CreateDelegate(d.GetType(), closure, d.Method);
         }
     }
 }

@@ -245,6 +245,8 @@ namespace UnityEngine
         public static void Run(TextReader input, TextWriter output)
         {
             EnsureContext();
+            // The player's environment has a Desktop folder, as Windows has (Mono: $XDG_DESKTOP_DIR or ~/Desktop).
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
             RunFrame();
             string line;
             while (!IsQuitting && (line = input.ReadLine()) != null)

@@ -1,5 +1,6 @@
 // Stand-in for a person's hands and eyes on the UI (no screen here): the player console's UI
-// commands, acting as the pointer and keyboard would, and the `show` listing of the active UI.
+// commands, acting as the pointer and keyboard would, and the `show` listing of the active UI
+// (and of the lines and meshes drawn in the scene).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -168,6 +169,10 @@ namespace UnityEngine.UI
                 output.WriteLine("List " + path + ": [" + string.Join(", ", list.Content.Cast<Transform>().Where(r => r.gameObject.activeSelf).Select(r => r.name)) + "]");
             else if (go.GetComponent<Text>() is Text text && text.enabled && !labels.Contains(text))
                 output.WriteLine("Text " + path + ": " + Quote(text.text));
+            else if (go.GetComponent<LineRenderer>() is LineRenderer line && line.enabled)
+                output.WriteLine("Line " + path + ": " + line.positionCount + " points" + (line.loop ? ", closed" : ""));
+            else if (go.GetComponent<MeshRenderer>() is MeshRenderer mesh && mesh.enabled && go.GetComponent<MeshFilter>() is MeshFilter filter)
+                output.WriteLine("Mesh " + path + ": " + filter.sharedMesh?.triangles.Length / 3 + " triangles");
             else if (go.GetComponent<Image>() is Image image && image.enabled && (image.sprite != null || image.fillAmount < 1f || t.childCount == 0))
                 output.WriteLine("Image " + path + (image.sprite != null ? ": " + image.sprite.name : "") + (image.fillAmount < 1f ? " fill " + Number(image.fillAmount) : ""));
             if (children)
