@@ -76,7 +76,7 @@ public class SavePointUI : MonoBehaviour
         enabler.EnableAction(Enabler.Thing.Dialog);
         PointText.text = point.Replace('\t', ',');
         FileName.text = Persistence.Instance.Settings.PointSaveFile;
-        if (Persistence.Instance.Settings.PointSaveFile == "")
+        if (string.IsNullOrEmpty(Persistence.Instance.Settings.PointSaveFile))
             FileName.text=Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop), "points.txt");
         Panel.SetActive(true);
         Panel.transform.SetAsLastSibling();

@@ -153,29 +153,9 @@ public class AnnotationTests : StartTest
     }
 }
 
-// T3's server fixture on the sample data whose models carry an AnnotationCrsConversion for their
-// native CRS (as a model's meta must, to show annotations): the data file is edited before the
-// server reads it and put back after.
+// A server of its own: these tests change its data.
 public class AnnotationServer : SurveyServerFixture
 {
-    static readonly string File = Path.Combine(Path.GetDirectoryName(new Uri(typeof(SurveyServerFixture).Assembly.CodeBase).LocalPath),
-        "../../../SurveyServer/Debug/net48/data/data.json");
-    readonly string original = Edit();
-
-    public AnnotationServer()
-    {
-        System.IO.File.WriteAllText(File, original);
-    }
-
-    static string Edit()
-    {
-        string text = System.IO.File.ReadAllText(File);
-        var data = Newtonsoft.Json.Linq.JObject.Parse(text);
-        foreach (var bundle in data["Surveys"].SelectMany(s => s["AssetBundles"]))
-            bundle["AnnotationCrsConversion"] = Newtonsoft.Json.Linq.JObject.Parse("{ 'SupportedConversions': { '" + bundle["NativeCrsId"] + "': { } } }");
-        System.IO.File.WriteAllText(File, data.ToString());
-        return text;
-    }
 }
 
 [CollectionDefinition("AnnotationServer")]

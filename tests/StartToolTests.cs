@@ -44,7 +44,9 @@ public class StartToolTests : StartTest
         string file = Path.Combine(Data, "points.txt");
         File.Delete(file);
         Copy("LeftControl C", "1000 480");
-        Assert.Contains("PointText: \"1.999,0.075,0.889,m\"", Show("PanelSavePoint"));
+        string shown = Show("PanelSavePoint");
+        Assert.Contains("PointText: \"1.999,0.075,0.889,m\"", shown);
+        Assert.Contains("FileName: \"" + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "points.txt"), shown);
         Run("type FileName " + Path.Combine(Data, "missing", "points.txt"), "key Return", "frames 1");
         Assert.Contains("textMessage: \"Failed to save point: ", Show("PanelPopupMessage(Clone)"));
 

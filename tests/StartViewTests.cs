@@ -158,6 +158,7 @@ public class StartViewTests : StartTest
         Run("key L", "key O", "click ButtonQuit");
         Vector3 left = Cam.position;
         Assert.True(PlayerLoop.IsQuitting);
+        Assert.Empty(AssetBundle.GetAllLoadedAssetBundles());
         Start();
         Assert.False(Camera.main.orthographic);
         Near(left, Cam.position);

@@ -145,9 +145,9 @@ public static class Scene
         crs.buttonUnlock.onClick.AddListener(crs.OnUnlock);
         crs.imageItemLocked.gameObject.SetActive(false);
 
-        var local = Dialog<LocalAssetBundleUI>("PanelLocalSurveys");
+        var local = UiFactory.Panel<LocalAssetBundleUI>(canvas, "LocalSurveys");
         local.viewerController = vc;
-        local.panelLocalAssetBundles = local.gameObject;
+        local.panelLocalAssetBundles = HeldPanel(local, "PanelLocalSurveys");
         local.headingText = heading;
         local.enabler = enabler;
         local.progressBar.gameObject.SetActive(false);
@@ -183,17 +183,8 @@ public static class Scene
         Tab(login.inputUsername, login.inputPassword);
         Return(login.inputPassword, login.OnSignIn);
 
-        // MeasureDistanceUI watches for points while its panel shows, so it sits on the panel's parent.
         var measure = UiFactory.Panel<MeasureDistanceUI>(canvas, "MeasureDistance");
-        measure.GetComponent<Image>().enabled = false;
-        var measurePanel = UiFactory.Panel<Image>(measure.transform, "PanelMeasure");
-        foreach (Transform t in measure.transform)
-            if (t != measurePanel.transform)
-                t.SetParent(measurePanel.transform, false);
-        Place(measure, 0f, 1f);
-        Drag(measurePanel);
-        measurePanel.gameObject.SetActive(false);
-        measure.Panel = measurePanel.gameObject;
+        measure.Panel = HeldPanel(measure, "PanelMeasure");
         measure.ViewerView = view;
         measure.ViewerController = vc;
         measure.FirstPointColour = Color.red;
@@ -212,19 +203,12 @@ public static class Scene
         var picker = UiFactory.Panel<ColorPicker>(canvas, "PanelColourPicker");
         Place(picker, 1f, 0f, 400f, 50f);
         picker.gameObject.SetActive(false);
-        // The annotation editor watches for clicks on the model while its panel shows, so it sits on
-        // the panel's parent. The made controls fill two columns of the panel, the third holds the rest.
+        // The made controls fill two columns of the editor's panel, the third holds the rest.
         var editor = UiFactory.Panel<AnnotationShapeEditor>(canvas, "AnnotationEditor");
-        editor.GetComponent<Image>().enabled = false;
-        var editorPanel = UiFactory.Panel<Image>(editor.transform, "PanelAnnotationEditor");
-        foreach (Transform t in editor.transform)
-            if (t != editorPanel.transform)
-                t.SetParent(editorPanel.transform, false);
+        editor.PanelAnnotationEditor = HeldPanel(editor, "PanelAnnotationEditor");
+        var editorPanel = editor.PanelAnnotationEditor.GetComponent<Image>();
         Place(editor, 0f, 1f, 1200f, 600f);
         Place(editorPanel, 0f, 1f, 1200f, 600f);
-        Drag(editorPanel);
-        editorPanel.gameObject.SetActive(false);
-        editor.PanelAnnotationEditor = editorPanel.gameObject;
         editor.viewerController = vc;
         editor.EnterTextUI = enterText;
         editor.picker = picker;
@@ -357,6 +341,21 @@ public static class Scene
         Drag(panel);
         panel.gameObject.SetActive(false);
         return panel;
+    }
+
+    // A component that watches input while its panel shows (or must hear OnApplicationQuit) sits on
+    // the panel's parent, which stays active; its made controls move into the hidden, draggable panel.
+    static GameObject HeldPanel(Component holder, string name)
+    {
+        holder.GetComponent<Image>().enabled = false;
+        var panel = UiFactory.Panel<Image>(holder.transform, name);
+        foreach (Transform t in holder.transform)
+            if (t != panel.transform)
+                t.SetParent(panel.transform, false);
+        Place(holder, 0f, 1f);
+        Drag(panel);
+        panel.gameObject.SetActive(false);
+        return panel.gameObject;
     }
 
     static void Drag(Component panel)
