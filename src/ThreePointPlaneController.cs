@@ -28,7 +28,7 @@ public class ThreePointPlaneController : BasePlaneController
 
     public void AddPoint(Vector3 point)
     {
-        if (pointIndex < 3)
+        if (pointIndex < GizmoPlanePoints.Length)
         {
             ViewerPlane.planePoints.Add(CrsConverter.UnityToNativeCrsPoint(point));
 
@@ -39,11 +39,17 @@ public class ThreePointPlaneController : BasePlaneController
 
             pointIndex++;
 
-            if (pointIndex == 3)
+            if (pointIndex == GizmoPlanePoints.Length)
             {
+                DerivePoints();
                 MakePlaneFromPoints();
             }
         }
+    }
+
+    // Once every picked point is in, a plane with fewer picked points adds the rest.
+    protected virtual void DerivePoints()
+    {
     }
 
     public override void MoveNormal(Vector3 movement)
@@ -61,6 +67,10 @@ public class ThreePointPlaneController : BasePlaneController
         if (index >= 0 && index < pointIndex)
         {
             ViewerPlane.planePoints[index] = CrsConverter.UnityToNativeCrsPoint(transform.position);
+            if (pointIndex == GizmoPlanePoints.Length)
+            {
+                DerivePoints();
+            }
             base.MovePoint(transform);
         }
     }
