@@ -167,6 +167,22 @@ public class SessionTests : ApiClientTestBase
     }
 
     [Fact]
+    public void AForgottenPasswordIsChangedWithTheEmailedCodeNotWithoutIt()
+    {
+        Restart();
+        Console("type inputUsername admin");
+        Console("click buttonForgotPassword");
+        Until(() => Shown("inputCode"));
+        Console("type inputNewPassword secret");
+        Console("click buttonPasswordOK");
+        Until(() => Shown(Popup));
+        Assert.Contains("\"Error changing password\"", Console("show " + Popup));
+        Console("type inputCode 123456");
+        Console("click buttonPasswordOK");
+        Until(() => Console("show PanelLogin").Contains("\"Password changed: sign in with the new password\""));
+    }
+
+    [Fact]
     public void LogoutForgetsTheSessionAndUnloadsTheModel()
     {
         int logouts = 0;
@@ -300,7 +316,7 @@ public class SessionTests : ApiClientTestBase
         Console("choose dropdownCRS 1");
         Console("click PanelCrs/buttonEdit");
         Console("type inputCrsTitle Harbour grid (edited)");
-        Console("send PanelEditCrs OnOK");
+        Console("click PanelEditCrs/buttonOK");
         Until(() => server.CallCount("UpdateCrs admin -> Success") == updates + 1);
 
         Restart();
@@ -309,6 +325,8 @@ public class SessionTests : ApiClientTestBase
         Console("click ButtonCrs");
         Console("choose dropdownCRS 1");
         Assert.Contains("dropdownCRS: 1/3 \"Harbour grid (edited)\"", Console("show PanelCrs"));
+        Console("click buttonManageCrs");
+        Assert.True(Shown("PanelManageCrs") && !Shown("PanelCrs"));
     }
 
     static string Md5(byte[] bytes)

@@ -75,9 +75,11 @@ public class StartPanelTests : StartTest
         Application.logMessageReceived += (text, stack, type) => { if (text.StartsWith("OpenURL")) log.Add(text); };
         string shown = Run("click ButtonInstructions", "show PanelInstructions");
         Assert.Contains("Panel Canvas/PanelInstructions", shown);
-        Assert.DoesNotContain("Button", shown);
-        Assert.Equal(Application.version + "\n", Run("send PanelInstructions OnCopyVersion", "clipboard"));
+        Assert.DoesNotContain("ButtonManual", shown);
+        Assert.DoesNotContain("ButtonEmail", shown);
+        Assert.Equal(Application.version + "\n", Run("click ButtonCopyVersion", "clipboard"));
         Assert.Contains("\"Version copied to clipboard\"", Info());
+        Assert.Contains("inactive: PanelInstructions", Run("click PanelInstructions/ButtonClose", "show PanelInstructions"));
 
         Persistence.Instance.DbSystemInfo.ManualUrl = "https://example.com/manual";
         Persistence.Instance.DbSystemInfo.SupportEmail = "help@example.com";
@@ -94,12 +96,15 @@ public class StartPanelTests : StartTest
         string shown = Run("click ButtonCrs", "show PanelCrs");
         Assert.Contains("dropdownCRS: 0/3 \"[Native CRS] Sample box\"", shown);
         Assert.Contains("textNotes: \"As surveyed\"", shown);
+        Assert.DoesNotContain("buttonManageCrs", shown);
 
         // Site grid is the model moved by (10, 0, 5): the camera stays on the same model point.
         shown = Run("choose dropdownCRS 1", "show PanelCrs");
         Assert.Contains("position (10012, 6, 0)", shown);
         Assert.Contains("textParent: \"Box model\"", shown);
         Near(new Vector3(10f, 5f, 0f), ViewerModel.Instance.CurrentModel.transform.position);
+        // Closed, the panel gives the keys back to the camera.
+        Assert.Contains("rotation (90, 270, 0)", Run("click PanelCrs/buttonClose", "key T", "show"));
 
         Restart();
         Assert.Equal("Site grid", ViewerModel.Instance.CurrentCrs.Title);
@@ -116,12 +121,12 @@ public class StartPanelTests : StartTest
         Assert.Contains("textBaseCrs: \"Box model\"", shown);
         Assert.Contains("inputTranslate: \"10.000 , 0.000 , 5.000\"", shown);
 
-        Run("type inputCrsTitle", "send PanelEditCrs OnOK");
+        Run("type inputCrsTitle", "click PanelEditCrs/buttonOK");
         Assert.Contains("\"Please enter a title\"", Info());
         Run("type inputCrsTitle Site grid 2", "type inputCrsNotes Moved", "choose PanelEditCrs/dropdownUnits 2");
 
         // A scale row from the palette (which keeps its own), a zero scale refused, then put first.
-        Run($"drag {Palette} 1 {Steps} 1", $"type {Steps}/Content/PanelTransformListItemScale(Clone)/inputScale 1,0,1", "send PanelEditCrs OnOK");
+        Run($"drag {Palette} 1 {Steps} 1", $"type {Steps}/Content/PanelTransformListItemScale(Clone)/inputScale 1,0,1", "click PanelEditCrs/buttonOK");
         Assert.Contains("\"Invalid text in transform step\"", Info());
         Run($"type {Steps}/Content/PanelTransformListItemScale(Clone)/inputScale 2,2,2", $"drag {Steps} 0 {Steps} 1");
         Run($"drag {Palette} 2 {Steps} 2", $"drag {Steps} 2 - 0");
@@ -129,7 +134,7 @@ public class StartPanelTests : StartTest
         Assert.Contains("listTransforms: [PanelTransformListItemScale(Clone), PanelTransformListItemTranslate(Clone)]", shown);
         Assert.Contains("listAvailableTransforms: [PanelTransformListItemTranslate(Clone), PanelTransformListItemScale(Clone), PanelTransformListItemRotateX(Clone)", shown);
 
-        shown = Run("send PanelEditCrs OnOK", "show PanelCrs");
+        shown = Run("click PanelEditCrs/buttonOK", "show PanelCrs");
         Assert.Contains("dropdownCRS: 1/3 \"Site grid 2\"", shown);
         Assert.Contains("textNotes: \"Moved\"", shown);
         Assert.Contains("textCrsUnits: \"ft\"", shown);
@@ -145,11 +150,12 @@ public class StartPanelTests : StartTest
     {
         NoServer();
         Start();
-        string shown = Run("click ButtonCrs", "click buttonNew", "show PanelEditCrs");
+        Assert.Contains("dropdownCRS: 0/3", Run("click ButtonCrs", "click buttonNew", "click PanelEditCrs/buttonCancel", "show PanelCrs"));
+        string shown = Run("click buttonNew", "show PanelEditCrs");
         Assert.Contains("inputCrsTitle: \"\"", shown);
         Assert.Contains("textBaseCrs: \"Box model\"", shown);
         Assert.Contains("listTransforms: []", shown);
-        Run("type inputCrsTitle Lifted", $"drag {Palette} 0 {Steps} 0", $"type {Steps}/Content/PanelTransformListItemTranslate(Clone)/inputTranslate 0,0,1", "send PanelEditCrs OnOK");
+        Run("type inputCrsTitle Turned", $"drag {Palette} 6 {Steps} 0", $"type {Steps}/Content/PanelTransformListItemEuler(Clone)/inputEuler 0,90,0", "click PanelEditCrs/buttonOK");
         Assert.Contains("textTitle: \"Error updating CRS\"", Popup());
         Assert.Contains("dropdownCRS: 0/3", Show("PanelCrs"));
     }
@@ -188,7 +194,7 @@ public class StartPanelTests : StartTest
 
         shown = Run("click buttonEditParentCrs", "show PanelEditParentCrs");
         Assert.Contains("inputCrsNotes: \"As surveyed\"", shown);
-        shown = Run("type PanelEditParentCrs/inputCrsTitle Model", "send PanelEditParentCrs OnOK", "show PanelManageCrs");
+        shown = Run("type PanelEditParentCrs/inputCrsTitle Model", "click PanelEditParentCrs/buttonOK", "show PanelManageCrs");
         Assert.Contains("dropdownParentCrss: 0/3 \"Model\"", shown);
         Assert.Equal("Model", ViewerModel.Instance.CurrentMeta.CRSs[0].Title);
 
@@ -198,7 +204,7 @@ public class StartPanelTests : StartTest
         Assert.DoesNotContain("buttonNewTransform\" (disabled)", shown);
         Run("click buttonNewTransform", "drag PanelEditTransform/listAvailableTransforms 3 PanelEditTransform/listTransforms 0");
         Assert.Contains("listTransforms: [PanelTransformListItemRotateY(Clone)]", Show("PanelEditTransform"));
-        Run("type PanelEditTransform/listTransforms/Content/PanelTransformListItemRotateY(Clone)/inputRotate 90", "send PanelEditTransform OnOK");
+        Run("type PanelEditTransform/listTransforms/Content/PanelTransformListItemRotateY(Clone)/inputRotate 90", "click PanelEditTransform/buttonOK");
         Assert.Contains("inactive: PanelEditTransform", Show("PanelEditTransform"));
         Assert.Contains("Panel Canvas/PanelManageCrs", Show("PanelManageCrs"));
     }
@@ -223,5 +229,9 @@ public class StartPanelTests : StartTest
         Assert.Equal(new Vector3(-960f, 540f, 0f), panel.localPosition);
         Run("drag-at 20 1075 3000 -100");
         Assert.Equal(new Vector3(560f, 60f, 0f), panel.localPosition);
+
+        // A panel on an always-active holder goes where the pointer takes it too.
+        Run("click PanelCrs/buttonClose", "click ButtonLoadLocal", "drag-at 200 700 1700 300", "click-at 1700 553", "frames 1");
+        Assert.Contains("inactive: PanelLocalSurveys", Show("PanelLocalSurveys"));
     }
 }

@@ -33,7 +33,7 @@ public abstract class StartTest : SceneTest, IDisposable
         foreach (var file in new[] { "viewer.settings", "box.planes", "box.annotations" })
             File.Delete(Path.Combine(Data, file));
         Forget();
-        Customiser.Instance.LocalMode = false;
+        typeof(Customiser).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
     }
 
     // As a new run of the program: the settings are read again from their file.

@@ -37,6 +37,15 @@ public class StartToolTests : StartTest
         Near((hit.point - Camera.main.transform.position).normalized, Camera.main.transform.forward);
     }
 
+    // The turned CRS puts the model 10,000 units from the origin.
+    [Fact]
+    public void ClicksFindThePointOnATurnedModel()
+    {
+        Start();
+        Run("click ButtonCrs", "choose dropdownCRS 2", "click PanelCrs/buttonClose");
+        Assert.Equal("6.000\t0.002\t-12.000\tm\n", Copy("C", "960 540"));
+    }
+
     [Fact]
     public void CtrlCClickAsksForTheFileAndNotesAndAppendsThePoint()
     {
@@ -51,12 +60,15 @@ public class StartToolTests : StartTest
         Assert.Contains("textMessage: \"Failed to save point: ", Show("PanelPopupMessage(Clone)"));
 
         Copy("LeftControl C", "1000 480");
-        Run("type FileName " + file, "type Notes first corner", "key Return");
+        Run("type FileName " + file, "type Notes first corner");
+        Assert.Equal("1.999\t0.075\t0.889\tm\tfirst corner\n", Run("click buttonCopy", "clipboard"));
+        Run("click PanelSavePoint/buttonOK");
         Assert.Contains("\"Saved point\"", Info());
         Assert.Contains("inactive: PanelSavePoint", Show("PanelSavePoint"));
         Copy("LeftControl C", "1100 480");
         Assert.Contains("FileName: \"" + file + "\"", Show("PanelSavePoint"));
-        Run("key Escape");
+        Run("click PanelSavePoint/buttonCancel");
+        Assert.Contains("inactive: PanelSavePoint", Show("PanelSavePoint"));
         Assert.Equal("1.999\t0.075\t0.889\tm\tfirst corner\n", File.ReadAllText(file));
         File.Delete(file);
     }

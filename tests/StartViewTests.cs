@@ -169,14 +169,18 @@ public class StartViewTests : StartTest
     }
 
     [Fact]
-    public void PopupsShowMessagesAndUntrappedErrorsAndEscapeClosesThem()
+    public void PopupsShowMessagesAndUntrappedErrorsAndCloseOrCopy()
     {
         Start(false);
+        // Before a model loads the display controls wait for one.
+        Assert.Contains("not interactable: ToggleOrthographicCamera", Run("click ToggleOrthographicCamera"));
+        Assert.Contains("not interactable: ButtonSetOrthoHeight", Run("click ButtonSetOrthoHeight"));
         PopupMessageUI.ShowMessage("Notice", "Hello");
         string shown = Run("frames 1", "show PanelPopupMessage(Clone)");
         Assert.Contains("textTitle: \"Notice\"", shown);
         Assert.Contains("textMessage: \"Hello\"", shown);
-        Assert.Contains("not found: PanelPopupMessage(Clone)", Run("key Escape", "frames 1", "show PanelPopupMessage(Clone)"));
+        Assert.Equal("Notice\n\nHello\n", Run("click PanelPopupMessage(Clone)/buttonCopy", "clipboard"));
+        Assert.Contains("not found: PanelPopupMessage(Clone)", Run("click PanelPopupMessage(Clone)/buttonClose", "frames 1", "show PanelPopupMessage(Clone)"));
 
         // Copying a measurement with no survey loaded fails in the handler.
         Run("send MeasureDistance CopyToClipboard", "frames 1");

@@ -23,6 +23,8 @@ public static class Prefabs
         popup.panelPopup = popup.gameObject;
         popup.image = UiFactory.Control<Image>(popup.transform, "Icon").gameObject;
         ((RectTransform)popup.transform).pivot = Vector2.one;
+        Scene.NewButton(popup.transform, "buttonClose", popup.OnClose, 2);
+        Scene.NewButton(popup.transform, "buttonCopy", popup.OnCopy, 2, 1);
         Add(popup);
         var browser = Ui<BrowserViewUI>("PanelBrowserView", 600f);
         browser.browser = Browser(browser);
@@ -37,8 +39,7 @@ public static class Prefabs
         Add(Ui<CrsTransformStepRotateUi>("PanelTransformListItemRotateY", 44f)).Type = TransformStepType.RotateAboutY;
         Add(Ui<CrsTransformStepRotateUi>("PanelTransformListItemRotateZ", 44f)).Type = TransformStepType.RotateAboutZ;
         Add(Ui<CrsTransformStepMatrixUi>("PanelTransformListItemMatrix", 146f));
-        // No editor class exists for the Euler step: its row is the plain base, which gives no step.
-        Add(Ui<CrsTransformStepUi>("PanelTransformListItemEuler", 44f)).Type = TransformStepType.EulerXYZRightHanded;
+        Add(Ui<CrsTransformStepEulerUi>("PanelTransformListItemEuler", 44f));
 
         var three = Plane<ThreePointPlaneController>("ThreePointPlane");
         three.GizmoPlanePoints = new[] { Point(three, 0), Point(three, 1), Point(three, 2) };

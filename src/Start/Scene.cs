@@ -62,6 +62,9 @@ public static class Scene
         display.SliderNormalMix.onValueChanged.AddListener(display.OnNormalSliderChanged);
         display.ButtonSetOrthoHeight.onClick.AddListener(display.OnSetButtonClicked);
         Return(display.InputOrthoHeight, display.OnSetButtonClicked);
+        // Not interactable until a model loads, as PanelDisplayUI leaves them when one unloads.
+        foreach (var control in new Selectable[] { display.ToggleOrthographicCamera, display.ButtonSetOrthoHeight, display.InputOrthoHeight, display.SliderNormalMix })
+            control.interactable = false;
         var settings = Toolbar<PanelSettingsUi>("PanelSettings", false);
         settings.dropdownUnits.onValueChanged.AddListener(settings.OnUnitSelected);
         settings.DropdownClipFormat.onValueChanged.AddListener(settings.OnClipFormatSelected);
@@ -71,6 +74,8 @@ public static class Scene
         instructions.Panel = instructions.gameObject;
         instructions.ButtonManual = NewButton(instructions.transform, "ButtonManual", instructions.OpenWebManual, 0).gameObject;
         instructions.ButtonEmail = NewButton(instructions.transform, "ButtonEmail", instructions.OnEmailSupport, 1).gameObject;
+        NewButton(instructions.transform, "ButtonClose", instructions.OnClose, 2);
+        NewButton(instructions.transform, "ButtonCopyVersion", instructions.OnCopyVersion, 3);
         main.PanelInstructions = instructions.gameObject;
 
         var question = Dialog<QuestionUI>("PanelQuestion");
@@ -91,20 +96,25 @@ public static class Scene
         var savePoint = Dialog<SavePointUI>("PanelSavePoint");
         savePoint.enabler = enabler;
         savePoint.Panel = savePoint.gameObject;
+        OkCancel(savePoint, savePoint.OnOK, savePoint.OnCancel, 3);
+        NewButton(savePoint.transform, "buttonCopy", savePoint.CopyToClipboard, 4);
 
         var crsEdit = Dialog<CrsEditUI>("PanelEditParentCrs");
         crsEdit.enabler = enabler;
         crsEdit.panelEditCrsUi = crsEdit.gameObject;
+        OkCancel(crsEdit, crsEdit.OnOK, crsEdit.OnCancel, 3);
         Tab(crsEdit.inputCrsTitle, crsEdit.inputCrsNotes);
 
         var stepsEdit = Dialog<CrsEditTransformStepsUI>("PanelEditTransform");
         stepsEdit.enabler = enabler;
         stepsEdit.panelCrsUi = stepsEdit.gameObject;
+        OkCancel(stepsEdit, stepsEdit.OnOK, stepsEdit.OnCancel, 10);
         Lists(stepsEdit.listTransforms, stepsEdit.listAvailableTransforms, stepsEdit.OnTransformAdded, stepsEdit.OnTransformDropped);
 
         var crsAndSteps = Dialog<CrsEditCrsAndTransformUI>("PanelEditCrs");
         crsAndSteps.enabler = enabler;
         crsAndSteps.panelCrsUi = crsAndSteps.gameObject;
+        OkCancel(crsAndSteps, crsAndSteps.OnOK, crsAndSteps.OnCancel, 16);
         Lists(crsAndSteps.listTransforms, crsAndSteps.listAvailableTransforms, crsAndSteps.OnTransformAdded, crsAndSteps.OnTransformDropped);
         Tab(crsAndSteps.inputCrsTitle, crsAndSteps.inputCrsNotes);
 
@@ -144,6 +154,10 @@ public static class Scene
         crs.buttonLock.onClick.AddListener(crs.OnLock);
         crs.buttonUnlock.onClick.AddListener(crs.OnUnlock);
         crs.imageItemLocked.gameObject.SetActive(false);
+        NewButton(crs.transform, "buttonClose", crs.OnClose, 14);
+        // Managing CRSs sends the changes to the server: offered to a signed-in user allowed to.
+        var manageCrs = NewButton(crs.transform, "buttonManageCrs", () => { crs.OnClose(); vc.ManageCrs(); }, 14, 1);
+        main.ButtonCrs.onClick.AddListener(() => manageCrs.gameObject.SetActive(Customiser.Instance.AllowCrsManagement));
 
         var local = UiFactory.Panel<LocalAssetBundleUI>(canvas, "LocalSurveys");
         local.viewerController = vc;
@@ -207,7 +221,6 @@ public static class Scene
         var editor = UiFactory.Panel<AnnotationShapeEditor>(canvas, "AnnotationEditor");
         editor.PanelAnnotationEditor = HeldPanel(editor, "PanelAnnotationEditor");
         var editorPanel = editor.PanelAnnotationEditor.GetComponent<Image>();
-        Place(editor, 0f, 1f, 1200f, 600f);
         Place(editorPanel, 0f, 1f, 1200f, 600f);
         editor.viewerController = vc;
         editor.EnterTextUI = enterText;
@@ -345,6 +358,7 @@ public static class Scene
 
     // A component that watches input while its panel shows (or must hear OnApplicationQuit) sits on
     // the panel's parent, which stays active; its made controls move into the hidden, draggable panel.
+    // The holder spans the canvas, so the canvas positions that DragPanel sets are the panel's own.
     static GameObject HeldPanel(Component holder, string name)
     {
         holder.GetComponent<Image>().enabled = false;
@@ -352,7 +366,11 @@ public static class Scene
         foreach (Transform t in holder.transform)
             if (t != panel.transform)
                 t.SetParent(panel.transform, false);
-        Place(holder, 0f, 1f);
+        var rt = (RectTransform)holder.transform;
+        rt.anchorMin = Vector2.zero;
+        rt.anchorMax = Vector2.one;
+        rt.sizeDelta = Vector2.zero;
+        Place(panel, 0f, 1f);
         Drag(panel);
         panel.gameObject.SetActive(false);
         return panel.gameObject;
@@ -388,12 +406,19 @@ public static class Scene
         return panel;
     }
 
-    static Button NewButton(Transform parent, string name, UnityAction action, int row)
+    internal static Button NewButton(Transform parent, string name, UnityAction action, int row, int column = 0)
     {
         var button = UiFactory.Control<Button>(parent, name);
-        Place(button, 0f, 1f).anchoredPosition = new Vector2(10f, -10f - 34f * row);
+        Place(button, 0f, 1f).anchoredPosition = new Vector2(10f + 190f * column, -10f - 34f * row);
         button.onClick.AddListener(action);
         return button;
+    }
+
+    // A dialog's OK and Cancel buttons side by side, in the row below its made controls.
+    static void OkCancel(Component dialog, UnityAction ok, UnityAction cancel, int row)
+    {
+        NewButton(dialog.transform, "buttonOK", ok, row);
+        NewButton(dialog.transform, "buttonCancel", cancel, row, 1);
     }
 
     // The button's own caption takes the place of the separate text made for the field.

@@ -29,14 +29,25 @@ namespace Amazon.CognitoIdentityProvider
             return Task.FromResult(new RespondToAuthChallengeResponse());
         }
 
+        // As the service, an empty user name, confirmation code or new password is refused.
         public Task<ForgotPasswordResponse> ForgotPasswordAsync(ForgotPasswordRequest request)
         {
+            Require(request.Username, "username");
             return Task.FromResult(new ForgotPasswordResponse());
         }
 
         public Task<ConfirmForgotPasswordResponse> ConfirmForgotPasswordAsync(ConfirmForgotPasswordRequest request)
         {
+            Require(request.Username, "username");
+            Require(request.ConfirmationCode, "confirmation code");
+            Require(request.Password, "password");
             return Task.FromResult(new ConfirmForgotPasswordResponse());
+        }
+
+        static void Require(string value, string name)
+        {
+            if (string.IsNullOrEmpty(value))
+                throw new InvalidParameterException("The " + name + " must not be empty.");
         }
 
         public void Dispose()

@@ -51,4 +51,11 @@ namespace Amazon.CognitoIdentityProvider.Model
         {
         }
     }
+
+    public class InvalidParameterException : AmazonCognitoIdentityProviderException
+    {
+        public InvalidParameterException(string message) : base(message)
+        {
+        }
+    }
 }

@@ -26,7 +26,7 @@ namespace UnityEngine
             hitInfo = default(RaycastHit);
             var dir = ray.direction.normalized;
             // The ray in local space: hit parameters along it equal world distances.
-            Vector3 o = transform.InverseTransformPoint(ray.origin), d = transform.InverseTransformPoint(ray.origin + dir) - o;
+            Vector3 o = transform.InverseTransformPoint(ray.origin), d = transform.InverseTransformVector(dir);
             if (!LocalHit(o, d, maxDistance, ref hitInfo))
                 return false;
             hitInfo.point = ray.origin + dir * hitInfo.distance;

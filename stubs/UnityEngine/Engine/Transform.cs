@@ -155,6 +155,11 @@ namespace UnityEngine
             var local = localRot * Vector3.Scale(localScl, v);
             return parentTransform == null ? local : parentTransform.TransformVector(local);
         }
+        public Vector3 InverseTransformVector(Vector3 v)
+        {
+            var q = parentTransform == null ? v : parentTransform.InverseTransformVector(v);
+            return Divide(Quaternion.Inverse(localRot) * q, localScl);
+        }
 
         public Matrix4x4 localToWorldMatrix
         {
