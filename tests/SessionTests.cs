@@ -311,6 +311,66 @@ public class SessionTests : ApiClientTestBase
         Assert.Contains("dropdownCRS: 1/3 \"Harbour grid (edited)\"", Console("show PanelCrs"));
     }
 
+    [Fact]
+    public void TheManagePanelAddsEditsAndDeletesAChildCrsOnTheServerAtUpload()
+    {
+        Crs Pier() => Run(() => Api.GetSurvey(1)).Crss.SingleOrDefault(c => c.Title.StartsWith("Pier"));
+        void Step(int kind, string row)
+        {
+            Console("click buttonEditTransform");
+            Console($"drag PanelEditTransform/listAvailableTransforms {kind} PanelEditTransform/listTransforms 9");
+            Console("type PanelEditTransform/listTransforms/Content/PanelTransformListItem" + row);
+            Console("send PanelEditTransform OnOK");
+        }
+        void Upload(string call)
+        {
+            int calls = server.CallCount(call + " admin -> Success");
+            Console("click buttonUpload");
+            Until(() => server.CallCount(call + " admin -> Success") == calls + 1 && !Console("show PanelManageCrs").Contains("buttonUpload\" (disabled)"));
+        }
+        // The CRS panel's list in a new start.
+        string Crss()
+        {
+            Restart();
+            Settled();
+            Load();
+            return Console("click ButtonCrs") + Console("choose dropdownCRS 2") + Console("show PanelCrs/dropdownCRS");
+        }
+        Restart();
+        SignIn("admin");
+        Load();
+        Console("send Viewer ManageCrs");
+        Console("click buttonNewChildCrs");
+        Console("send PanelEditParentCrs OnOK");
+        Assert.Contains("\"Please enter a title\"", Console("show PanelInfo"));
+        Console("type PanelEditParentCrs/inputCrsTitle Pier grid");
+        Console("send PanelEditParentCrs OnOK");
+        Step(0, "Translate(Clone)/inputTranslate 1,2,3");
+        string shown = Console("show PanelManageCrs");
+        Assert.Contains("dropdownChildCrss: 0/2 \"Pier grid\"", shown);
+        Assert.Contains("listTransforms: [PanelTransformListItemTranslate(Clone)]", shown);
+        Upload("CreateCrs");
+        Assert.Equal(new Vector3(1f, 2f, 3f), ((TranslateTransformStep)Pier().Conversion.TransformSteps.Single()).Translation);
+        Assert.Equal(1, Pier().Parent.CrsId);
+
+        Console("click buttonEditChildCrs");
+        Console("type PanelEditParentCrs/inputCrsTitle Pier grid 2");
+        Console("send PanelEditParentCrs OnOK");
+        Step(4, "RotateZ(Clone)/inputRotate 45");
+        Upload("UpdateCrs");
+        Assert.Equal("Pier grid 2", Pier().Title);
+        Assert.Equal(45f, ((RotateAboutAxisTransformStep)Pier().Conversion.TransformSteps[1]).Angle);
+        Assert.Contains("dropdownCRS: 2/4 \"Pier grid 2\"", Crss());
+
+        Console("send Viewer ManageCrs");
+        Console("choose dropdownChildCrss 1");
+        Console("click buttonDeleteChildCrs");
+        Console("click OK");
+        Upload("DeleteCrs");
+        Assert.Null(Pier());
+        Assert.Contains("dropdownCRS: 2/3 \"Chart datum\"", Crss());
+    }
+
     static string Md5(byte[] bytes)
     {
         using (var md5 = MD5.Create())

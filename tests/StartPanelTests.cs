@@ -204,6 +204,21 @@ public class StartPanelTests : StartTest
     }
 
     [Fact]
+    public void TheManagePanelNeverEditsOrDeletesAHeaderRow()
+    {
+        Start();
+        ViewerModel.Instance.Surveys.Add(ViewerModel.Instance.CurrentSurvey);
+        ViewerModel.Instance.CurrentSurvey.OrphanedCrss = new List<Crs> { new Crs { Title = "Lost" } };
+        var errors = new List<string>();
+        Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) errors.Add(text); };
+        Assert.Contains("dropdownChildCrss: 0/2 \"--Orphaned CRSs--\"", Run("send Viewer ManageCrs", "choose dropdownParentCrss 2", "show PanelManageCrs"));
+        string shown = Run("click buttonEditChildCrs", "click buttonDeleteChildCrs", "click buttonNewTransform", "send PanelEditTransform OnOK", "show");
+        Assert.DoesNotContain("PanelEditParentCrs", shown);
+        Assert.DoesNotContain("PanelQuestion", shown);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void PanelsAreDraggedByThePointerKeptInTheWindowAndWhereTheyWereLeft()
     {
         Start();

@@ -193,6 +193,10 @@ namespace Assets.SurveyViewer.View
                 editedCrs.CopyTo(ref crs);
                 optionData.text = crs.Title;
                 dropdownParentCrss.RefreshShownValue();
+                if (!crsToChange.Contains(crs))
+                {
+                    crsToChange.Add(crs);
+                }
             }
             panelCrsUi.SetActive(true);
         }
@@ -280,15 +284,65 @@ namespace Assets.SurveyViewer.View
 
         public void OnTransformEditReturn(CrsConversion crsConversion)
         {
+            // Shown first: LoadTransforms finds only the rows of an active list.
             panelCrsUi.SetActive(true);
+            if (crsConversion != null)
+            {
+                ObjectOptionData optionData = dropdownChildCrss.options[dropdownChildCrss.value] as ObjectOptionData;
+                var crs = optionData.Obj as Crs;
+                if (crs != null)
+                {
+                    // The editor's copy has no ids, so only its steps go into the child's conversion.
+                    if (crs.Conversion == null)
+                    {
+                        crs.Conversion = new CrsConversion();
+                    }
+                    crsConversion.CopyTo(crs.Conversion);
+                    if (!crsToAdd.Contains(crs) && !crsToChange.Contains(crs))
+                    {
+                        crsToChange.Add(crs);
+                    }
+                    LoadTransforms();
+                }
+            }
         }
 
         public void OnEditTransformButtonPress()
         {
+            if (dropdownChildCrss.options.Count > 0)
+            {
+                ObjectOptionData optionData = dropdownChildCrss.options[dropdownChildCrss.value] as ObjectOptionData;
+                var crs = optionData.Obj as Crs;
+                if (crs != null && crs.Conversion != null)
+                {
+                    crsEditTransformStepsUI.ShowPanel(crs.Conversion, OnTransformEditReturn);
+                    panelCrsUi.SetActive(false);
+                }
+            }
         }
 
         public void OnDeleteTransformButtonPress()
         {
+            if (dropdownChildCrss.options.Count > 0)
+            {
+                ObjectOptionData optionData = dropdownChildCrss.options[dropdownChildCrss.value] as ObjectOptionData;
+                var crs = optionData.Obj as Crs;
+                if (crs != null && crs.Conversion != null)
+                {
+                    questionUI.ShowPanel("Delete Transform", "Are you sure you want to delete the transform of CRS: " + crs.Title, "Yes", "No", delete =>
+                    {
+                        if (delete)
+                        {
+                            crs.Conversion = null;
+                            if (!crsToAdd.Contains(crs) && !crsToChange.Contains(crs))
+                            {
+                                crsToChange.Add(crs);
+                            }
+                            LoadTransforms();
+                        }
+                    });
+                }
+            }
         }
 
         #endregion
@@ -386,15 +440,72 @@ namespace Assets.SurveyViewer.View
 
         public void OnNewChildCrsButtonPress()
         {
-
+            if (dropdownParentCrss.options.Count > 0)
+            {
+                ObjectOptionData optionData = dropdownParentCrss.options[dropdownParentCrss.value] as ObjectOptionData;
+                var crs = new Crs()
+                {
+                    Parent = optionData.Obj as Crs,
+                    IsLocal = true,
+                    IsNative = false,
+                    Unit = LengthUnit.metre
+                };
+                crsEditUI.ShowPanel(crs, newCrs =>
+                {
+                    panelCrsUi.SetActive(true);
+                    if (newCrs != null)
+                    {
+                        // First in the list, among the chosen parent's children.
+                        crsToAdd.Add(newCrs);
+                        dropdownChildCrss.options.Insert(0, new ObjectOptionData(newCrs.Title, newCrs));
+                        dropdownChildCrss.value = 0;
+                        dropdownChildCrss.RefreshShownValue();
+                        LoadTransforms();
+                    }
+                });
+                panelCrsUi.SetActive(false);
+            }
         }
 
         public void OnEditChildCrsButtonPress()
         {
+            if (dropdownChildCrss.options.Count > 0)
+            {
+                ObjectOptionData optionData = dropdownChildCrss.options[dropdownChildCrss.value] as ObjectOptionData;
+                if (optionData.Obj != null)
+                {
+                    crsEditUI.ShowPanel(optionData.Obj as Crs, OnEditCrsOk);
+                    panelCrsUi.SetActive(false);
+                }
+            }
         }
 
         public void OnDeleteChildCrsButtonPress()
         {
+            if (dropdownChildCrss.options.Count > 0)
+            {
+                ObjectOptionData optionData = dropdownChildCrss.options[dropdownChildCrss.value] as ObjectOptionData;
+                var crs = optionData.Obj as Crs;
+                if (crs != null)
+                {
+                    questionUI.ShowPanel("Delete CRS", "Are you sure you want to delete CRS: " + crs.Title, "Yes", "No", delete =>
+                    {
+                        if (delete)
+                        {
+                            // One not uploaded yet is only dropped.
+                            if (!crsToAdd.Remove(crs))
+                            {
+                                crsToChange.Remove(crs);
+                                crsToDelete.Add(crs);
+                            }
+                            dropdownChildCrss.options.Remove(optionData);
+                            dropdownChildCrss.value = 0;
+                            dropdownChildCrss.RefreshShownValue();
+                            LoadTransforms();
+                        }
+                    });
+                }
+            }
         }
 
         #endregion
@@ -403,13 +514,36 @@ namespace Assets.SurveyViewer.View
         {
             SetPanelBusy(true);
             SendChangesToServer();
-            SetPanelBusy(false);
         }
 
         private async void SendChangesToServer()
         {
             try
             {
+                // Each CRS leaves its list as it is sent: an error drops only that one, and the rest
+                // go with the next Upload.
+                ObjectOptionData optionData = dropdownSurveys.options[dropdownSurveys.value] as ObjectOptionData;
+                var survey = optionData.Obj as Survey;
+                foreach (Crs crs in crsToAdd.ToArray())
+                {
+                    crsToAdd.Remove(crs);
+                    var data = await ApiClient.Instance.AddCrs(crs, survey);
+                    crs.CrsId = data.CrsId;
+                    if (crs.Conversion != null)
+                    {
+                        crs.Conversion.CrsConversionId = data.CrsConversionId;
+                    }
+                }
+                foreach (Crs crs in crsToChange.ToArray())
+                {
+                    crsToChange.Remove(crs);
+                    await ApiClient.Instance.UpdateCrs(crs, survey);
+                }
+                foreach (Crs crs in crsToDelete.ToArray())
+                {
+                    crsToDelete.Remove(crs);
+                    await ApiClient.Instance.DeleteCrs(crs, survey);
+                }
                 InfoPanel.ShowMessage("CRS Updated ", 10, false);
             }
             catch (SurveyServerException e)
@@ -420,6 +554,7 @@ namespace Assets.SurveyViewer.View
             {
                 PopupMessageUI.ShowMessage("Error updating CRS ", e.Message, TextMessageType.None);
             }
+            SetPanelBusy(false);
         }
 
         public void SetPanelBusy(bool busy)
@@ -489,6 +624,21 @@ namespace Assets.SurveyViewer.View
 
         public void OnEditCrsApply(Crs crs)
         {
+            if (crs != null)
+            {
+                // The editor changes only the title, notes and unit of the chosen child.
+                ObjectOptionData optionData = dropdownChildCrss.options[dropdownChildCrss.value] as ObjectOptionData;
+                var childCrs = optionData.Obj as Crs;
+                childCrs.Title = crs.Title;
+                childCrs.Notes = crs.Notes;
+                childCrs.Unit = crs.Unit;
+                optionData.text = childCrs.Title;
+                dropdownChildCrss.RefreshShownValue();
+                if (!crsToAdd.Contains(childCrs) && !crsToChange.Contains(childCrs))
+                {
+                    crsToChange.Add(childCrs);
+                }
+            }
         }
 
 
