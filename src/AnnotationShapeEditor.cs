@@ -639,7 +639,7 @@ public class AnnotationShapeEditor :  MonoBehaviour
         {
             Dropdown.OptionData option = new Dropdown.OptionData(viewerController.annotationController.annotations[i].ButtonText, viewerController.annotationController.annotations[i].IsLocked ? imageItemLocked.sprite : null);
             DropdownAnnotations.options.Add(option);
-            if (viewerController.annotationController.annotations[i] == currentAnnotation)
+            if (viewerController.annotationController.annotations[i] == currentAnnotation || currentAnnotation?.AnnotationId > 0 && viewerController.annotationController.annotations[i].AnnotationId == currentAnnotation.AnnotationId)
             {
                 DropdownAnnotations.value = i;
                 DropdownAnnotations.RefreshShownValue();

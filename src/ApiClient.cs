@@ -219,7 +219,7 @@ public class ApiClient
             // FailedToInitialiseApiClient with the original message in brackets, including a
             // server error code or a null Data. The original exception type is lost.
             Log.Debug("Failed to initialis api: " + ex.Message);
-            throw new SurveyServerException(ApiUtils.ErrorCode.FailedToInitialiseApiClient,"[ " + ex.Message + " ]     Is the Internet connected?");
+            throw new SurveyServerException(ApiUtils.ErrorCode.FailedToInitialiseApiClient,"[ " + ((ex as SurveyServerException)?.ErrorDetails ?? ex.Message) + " ]     Is the Internet connected?");
         }
 
         // Placed outside the try so this exception is not caught and rewrapped by the handler
@@ -1242,7 +1242,7 @@ public class ApiClient
                
                 
 
-                ApplyProxy(client);
+                ApplyProxy(client, ApiURL);
 
                 if (useAuthorisation)
                 {
@@ -1358,16 +1358,16 @@ public class ApiClient
     }
 
     /// <summary>
-    /// The proxy lookup always targets DEFAULT_API_URL. Precedence is the host found by
+    /// The proxy lookup targets the url being called. Precedence is the host found by
     /// GetProxyHost, then the system default proxy; credentials come from settings or from the
     /// logged-in Windows user.
     /// </summary>
-    public static void ApplyProxy(WebClient client)
+    public static void ApplyProxy(WebClient client, string url)
     {
         string proxyUrl;
         int port;
 
-        GetProxyHost(DEFAULT_API_URL, out proxyUrl, out port);
+        GetProxyHost(url, out proxyUrl, out port);
 
         if (!string.IsNullOrEmpty(proxyUrl))
         {
@@ -1565,7 +1565,7 @@ public class ApiClient
 
             using (var client = new WebClient())
             {
-                ApplyProxy(client);
+                ApplyProxy(client, ApiURL);
 
                 if (useAuthorisation)
                 {

@@ -316,7 +316,7 @@ public class AssetCache : MonoBehaviour
                 //wait until we have a response here...
                 using (WebClient client = new WebClient())
                 {
-                    ApiClient.ApplyProxy(client);
+                    ApiClient.ApplyProxy(client, url);
                     client.DownloadProgressChanged += (sender, e) =>
                     {
                         // Download percent 0 to 100 is mapped onto 0 to 0.5 of the overall

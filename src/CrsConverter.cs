@@ -238,7 +238,7 @@ public static class CrsConverter
             {
                 return $"{FloatFeetToFeetInchesString(modelPosition.x)}\t{FloatFeetToFeetInchesString(modelPosition.y)}\t{FloatFeetToFeetInchesString(modelPosition.z)}";
             }
-            return $"{modelPosition.x:n3}\t{modelPosition.y:n3}\t{modelPosition.z:n3}\t{LengthUnitToString(localUnit)}";
+            return $"{modelPosition.x:F3}\t{modelPosition.y:F3}\t{modelPosition.z:F3}\t{LengthUnitToString(localUnit)}";
         }
         else if (localUnit == LengthUnit.footInches && nativeUnit != LengthUnit.undefined)
         {
@@ -246,7 +246,7 @@ public static class CrsConverter
         }
         else
         {
-            return $"{modelPosition.x:n3}\t{modelPosition.y:n3}\t{modelPosition.z:n3}";
+            return $"{modelPosition.x:F3}\t{modelPosition.y:F3}\t{modelPosition.z:F3}";
         }
     }
 
@@ -274,7 +274,7 @@ public static class CrsConverter
     
     public static string FloatFeetToFeetInchesString(float number)
     {
-        float convert = Math.Abs(number) * 12.0f;
+        float convert = (float)Math.Round(Math.Abs(number) * 12.0f, 1, MidpointRounding.AwayFromZero);
         //Calculate feet value by rounding down modulus remainder
         int feet = (int)((convert - convert % 12) / 12);
         float inches = convert - ((12) * feet);

@@ -218,12 +218,12 @@ public class MeasureDistanceUI : MonoBehaviour
         {
 			case ViewerSettings.ClipboardFormatEnum.TabSeparated:
 				GUIUtility.systemCopyBuffer = CrsConverter.GetPointText(CrsConverter.NativeCrsToUnityPoint(firstPoint), false)
-					+ "\t" + CrsConverter.GetPointText(CrsConverter.NativeCrsToUnityPoint(secondPoint - firstPoint), false)
+					+ "\t" + CrsConverter.GetPointText(CrsConverter.NativeCrsToUnityPoint(secondPoint) - CrsConverter.NativeCrsToUnityPoint(firstPoint), false)
 					+ "\t" + TextDistance.text.Replace('\t', ',');
 				break;
 			case ViewerSettings.ClipboardFormatEnum.CommaSeparated:
 				GUIUtility.systemCopyBuffer = CrsConverter.GetPointText(CrsConverter.NativeCrsToUnityPoint(firstPoint), false).Replace('\t', ',')
-					+ "," + CrsConverter.GetPointText(CrsConverter.NativeCrsToUnityPoint(secondPoint - firstPoint), false).Replace('\t', ',')
+					+ "," + CrsConverter.GetPointText(CrsConverter.NativeCrsToUnityPoint(secondPoint) - CrsConverter.NativeCrsToUnityPoint(firstPoint), false).Replace('\t', ',')
 					+ "," + TextDistance.text.Replace('\t', ',');
 				break;
 			case ViewerSettings.ClipboardFormatEnum.JSON:

@@ -38,6 +38,10 @@ public class PanelDisplayUI : MonoBehaviour
         Hub.Default.Subscribe<DisplayUnitsHaveChanged>(this, msg =>
         {
             TextUnits.text = CrsConverter.LengthUnitToString(Persistence.Instance.Settings.DisplayUnits);
+            if (ViewerModel.Instance.CurrentCrs != null)
+            {
+                InputOrthoHeight.text = CrsConverter.ConvertUnit(ViewerModel.Instance.CurrentCrs.Unit, Persistence.Instance.Settings.DisplayUnits, Camera.main.orthographicSize * 2).ToString();
+            }
         });
 
         Hub.Default.Subscribe<SetOrthographicCamera>(this, msg =>

@@ -362,7 +362,11 @@ public class ViewerModel
                 if (msg.DatabaseChange is DatabaseRowAdd)
                 {
                     var ann = JsonConvert.DeserializeObject<Annotation>(msg.RowDataJson);
-                    if (ann is Annotation)
+                    if (ann is Annotation && ix > -1)
+                    {
+                        survey.Annotations[ix] = ann;
+                    }
+                    else if (ann is Annotation)
                     {
                         survey.Annotations.Add(ann);
                     }

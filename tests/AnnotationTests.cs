@@ -219,6 +219,21 @@ public class AnnotationServerTests : ApiClientTestBase
     }
 
     [Fact]
+    public void AfterALockWhoseNoticeReplacesTheAnnotationTheEditorStaysOnItAndOffersUnlock()
+    {
+        Other("UpdateAnnotations", "{ 'SurveyId': 1, 'Annotations': [ { 'AnnotationId': -1, 'ButtonText': 'Steps', 'NativeCrsId': 1 } ] }");
+        SignInAndLoad("admin");
+        int steps = Array.IndexOf(Labels, "Steps");
+        Type("click ButtonEditAnnotations", "choose DropdownAnnotations " + steps);
+        // Another user's lock comes first: its notice replaces the annotation before this lock returns.
+        Other("ChangeAnnotationLock?surveyid=1&isLocked=true&annotaionid=" + Controller.annotations[steps].AnnotationId);
+        Until(() => Controller.annotations[steps].IsLocked);
+        Type("click PanelAnnotationEditor/buttonLock");
+        Until(() => Type("show PanelAnnotationEditor").Contains("buttonUnlock"));
+        Assert.Contains("DropdownAnnotations: " + steps, Type("show PanelAnnotationEditor"));
+    }
+
+    [Fact]
     public void TheServerRefusesALockChangeFromAUserWithoutThePermission()
     {
         SignInAndLoad("viewer");

@@ -87,10 +87,11 @@ public class ProxyTests : ApiClientTestBase
     [Fact]
     public void PacScriptSendingTheApiHostToTheServerLetsTheCallsThrough()
     {
-        pacScript = "function FindProxyForURL(url, host) { return host == 'api.survey-server.example' ? 'PROXY "
+        // The PAC is asked about the -apiurl in use, not the default API host.
+        pacScript = "function FindProxyForURL(url, host) { return host == 'harbour.survey.example' ? 'PROXY "
             + new Uri(server.ApiUrl).Authority + "' : 'DIRECT'; }";
         SetProxy(new ProxySettings { PacScriptAddress = pacUrl });
-        SetApiUrl(ApiHostUrl);
+        SetApiUrl("http://harbour.survey.example/v2");
         Login("admin");
         Assert.Contains("Quarry Face", SurveyTitles());
     }
@@ -102,5 +103,7 @@ public class ProxyTests : ApiClientTestBase
         pacScript = "function FindProxyForURL(url, host) { return 'PROXY 127.0.0.1'; }";
         SetProxy(new ProxySettings { PacScriptAddress = pacUrl });
         Assert.Equal(ErrorCode.MissingParameter, Refused(() => Api.GetSurveys()).ErrorCode);
+        SetApiUrl(server.ApiUrl);
+        Assert.StartsWith("[ badly formed proxy address in pac", Refused(() => Api.GetSurveys()).ErrorDetails);
     }
 }

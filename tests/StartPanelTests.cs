@@ -34,6 +34,7 @@ public class StartPanelTests : StartTest
         Assert.Equal(5f, OrthoSize);
         Run("type InputOrthoHeight 6", "click InputOrthoHeight", "key Return");
         Assert.Equal(3f, OrthoSize);
+        Assert.Contains("InputOrthoHeight: \"6000\"", Run("choose dropdownUnits 1", "show PanelDisplay"));
 
         Assert.Contains("\"Normal mix 50%\"", Run("slide SliderNormalMix 0.5", "show PanelInfo"));
     }
@@ -138,6 +139,7 @@ public class StartPanelTests : StartTest
         shown = Popup();
         Assert.Contains("textTitle: \"Error updating CRS\"", shown);
         Assert.Contains("textMessage: \"Initial contact to server failed: ", shown);
+        Assert.Contains("dropdownCRS: 1/3 \"Site grid 2\"\n", Show("PanelCrs"));
     }
 
     [Fact]
@@ -151,7 +153,7 @@ public class StartPanelTests : StartTest
         Assert.Contains("listTransforms: []", shown);
         Run("type inputCrsTitle Lifted", $"drag {Palette} 0 {Steps} 0", $"type {Steps}/Content/PanelTransformListItemTranslate(Clone)/inputTranslate 0,0,1", "send PanelEditCrs OnOK");
         Assert.Contains("textTitle: \"Error updating CRS\"", Popup());
-        Assert.Contains("dropdownCRS: 0/3", Show("PanelCrs"));
+        Assert.Contains("dropdownCRS: 0/3 \"[Native CRS] Sample box\"\n", Show("PanelCrs"));
     }
 
     [Fact]
@@ -171,6 +173,7 @@ public class StartPanelTests : StartTest
         Assert.Contains("dropdownCRS: 1/2 \"Site grid\"", Run("click buttonDelete", "click OK", "show PanelCrs"));
         Assert.Equal("Site grid", ViewerModel.Instance.CurrentCrs.Title);
         Assert.Contains("textTitle: \"Error updating CRS\"", Popup());
+        Assert.Contains("dropdownCRS: 1/2 \"Site grid\"\n", Show("PanelCrs"));
     }
 
     [Fact]

@@ -23,6 +23,7 @@ public class UnitConversionTests : SceneTest
     {
         Assert.Equal("5'6.0\"", CrsConverter.FloatFeetToFeetInchesString(5.5f));
         Assert.Equal("-2'9.0\"", CrsConverter.FloatFeetToFeetInchesString(-2.75f));
+        Assert.Equal("1'0.0\"", CrsConverter.FloatFeetToFeetInchesString(0.999f));
     }
 
     [Fact]
@@ -41,8 +42,8 @@ public class UnitConversionTests : SceneTest
 
             settings.DisplayUnits = LengthUnit.millimetre;
             settings.ClipboardFormat = ViewerSettings.ClipboardFormatEnum.CommaSeparated;
-            viewer.CopyPointToClipboard(new Vector3(0.25f, 0.125f, 0.5f));
-            Assert.Equal("250.000,500.000,125.000,mm", GUIUtility.systemCopyBuffer);
+            viewer.CopyPointToClipboard(new Vector3(1.25f, 0.125f, 0.5f));
+            Assert.Equal("1250.000,500.000,125.000,mm", GUIUtility.systemCopyBuffer);
 
             settings.DisplayUnits = LengthUnit.footInches;
             settings.ClipboardFormat = ViewerSettings.ClipboardFormatEnum.JSON;

@@ -100,6 +100,14 @@ public class ViewerModelTests : SceneTest
     }
 
     [Fact]
+    public void AnAddNoticeForAnAnnotationAlreadyHeldReplacesIt()
+    {
+        var survey = UseSurvey();
+        Change("Annotations", DbChangedType.add, 1, "{ 'AnnotationId': 1, 'HoverLabel': 'Bollard 2' }");
+        Assert.Equal("Bollard 2", Assert.Single(survey.Annotations).HoverLabel);
+    }
+
+    [Fact]
     public void WebsocketChangesReachTheModelInOrderInTheNextFrame()
     {
         new GameObject("Server").AddComponent<WebsocketMessageHandler>();

@@ -271,7 +271,6 @@ namespace Assets.SurveyViewer.View
                         {
                             SetPanelBusy(true);
                             await ApiClient.Instance.UpdateCrs(crs, ViewerModel.Instance.CurrentSurvey);
-                            SetPanelBusy(false);
                         }
                         catch (SurveyServerException e)
                         {
@@ -281,6 +280,7 @@ namespace Assets.SurveyViewer.View
                         {
                             PopupMessageUI.ShowMessage("Error updating CRS", e.Message);
                         }
+                        SetPanelBusy(false);
                     }
                 }
             }
@@ -330,7 +330,6 @@ namespace Assets.SurveyViewer.View
                         Persistence.Instance.Settings.SetDefaultCrsForModel(ViewerModel.Instance.CurrentMeta, crs);
 
                         LoadCRss();
-                        SetPanelBusy(false);
                     }
                 }
                 catch (SurveyServerException e)
@@ -341,6 +340,7 @@ namespace Assets.SurveyViewer.View
                 {
                     PopupMessageUI.ShowMessage("Error updating CRS", e.Message);
                 }
+                SetPanelBusy(false);
             }
         }
 
@@ -408,7 +408,6 @@ namespace Assets.SurveyViewer.View
                     {
                         SetPanelBusy(true);
                         await ApiClient.Instance.DeleteCrs(crs, ViewerModel.Instance.CurrentSurvey);
-                        SetPanelBusy(false);
                     }
                     catch (SurveyServerException e)
                     {
@@ -418,6 +417,7 @@ namespace Assets.SurveyViewer.View
                     {
                         PopupMessageUI.ShowMessage("Error updating CRS", e.Message);
                     }
+                    SetPanelBusy(false);
 
                 }
             }
