@@ -325,8 +325,6 @@ public class SessionTests : ApiClientTestBase
         Console("click ButtonCrs");
         Console("choose dropdownCRS 1");
         Assert.Contains("dropdownCRS: 1/3 \"Harbour grid (edited)\"", Console("show PanelCrs"));
-        Console("click buttonManageCrs");
-        Assert.True(Shown("PanelManageCrs") && !Shown("PanelCrs"));
     }
 
     [Fact]
@@ -338,7 +336,7 @@ public class SessionTests : ApiClientTestBase
             Console("click buttonEditTransform");
             Console($"drag PanelEditTransform/listAvailableTransforms {kind} PanelEditTransform/listTransforms 9");
             Console("type PanelEditTransform/listTransforms/Content/PanelTransformListItem" + row);
-            Console("send PanelEditTransform OnOK");
+            Console("click PanelEditTransform/buttonOK");
         }
         void Upload(string call)
         {
@@ -346,23 +344,23 @@ public class SessionTests : ApiClientTestBase
             Console("click buttonUpload");
             Until(() => server.CallCount(call + " admin -> Success") == calls + 1 && !Console("show PanelManageCrs").Contains("buttonUpload\" (disabled)"));
         }
-        // The CRS panel's list in a new start.
-        string Crss()
+        // The CRS panel's list once the server's notices are in.
+        void Crss(string expected)
         {
-            Restart();
-            Settled();
-            Load();
-            return Console("click ButtonCrs") + Console("choose dropdownCRS 2") + Console("show PanelCrs/dropdownCRS");
+            Console("click PanelManageCrs/buttonClose");
+            Console("click ButtonCrs");
+            Until(() => (Console("choose dropdownCRS 2") + Console("show PanelCrs/dropdownCRS")).Contains(expected));
         }
         Restart();
         SignIn("admin");
         Load();
-        Console("send Viewer ManageCrs");
+        Console("click ButtonCrs");
+        Console("click buttonManageCrs");
         Console("click buttonNewChildCrs");
-        Console("send PanelEditParentCrs OnOK");
+        Console("click PanelEditParentCrs/buttonOK");
         Assert.Contains("\"Please enter a title\"", Console("show PanelInfo"));
         Console("type PanelEditParentCrs/inputCrsTitle Pier grid");
-        Console("send PanelEditParentCrs OnOK");
+        Console("click PanelEditParentCrs/buttonOK");
         Step(0, "Translate(Clone)/inputTranslate 1,2,3");
         string shown = Console("show PanelManageCrs");
         Assert.Contains("dropdownChildCrss: 0/2 \"Pier grid\"", shown);
@@ -373,20 +371,29 @@ public class SessionTests : ApiClientTestBase
 
         Console("click buttonEditChildCrs");
         Console("type PanelEditParentCrs/inputCrsTitle Pier grid 2");
-        Console("send PanelEditParentCrs OnOK");
+        Console("click PanelEditParentCrs/buttonOK");
         Step(4, "RotateZ(Clone)/inputRotate 45");
         Upload("UpdateCrs");
         Assert.Equal("Pier grid 2", Pier().Title);
         Assert.Equal(45f, ((RotateAboutAxisTransformStep)Pier().Conversion.TransformSteps[1]).Angle);
-        Assert.Contains("dropdownCRS: 2/4 \"Pier grid 2\"", Crss());
+        Crss("dropdownCRS: 2/4 \"Pier grid 2\"");
 
-        Console("send Viewer ManageCrs");
+        // The panel's lists come from the surveys as signed in.
+        Restart();
+        Settled();
+        Load();
+        Console("click ButtonCrs");
+        Console("click buttonManageCrs");
         Console("choose dropdownChildCrss 1");
+        Console("click buttonDeleteTransform");
+        Console("click OK");
+        Upload("UpdateCrs");
+        Assert.Empty(Pier().Conversion.TransformSteps);
         Console("click buttonDeleteChildCrs");
         Console("click OK");
         Upload("DeleteCrs");
         Assert.Null(Pier());
-        Assert.Contains("dropdownCRS: 2/3 \"Chart datum\"", Crss());
+        Crss("dropdownCRS: 2/3 \"Chart datum\"");
     }
 
     static string Md5(byte[] bytes)

@@ -221,7 +221,7 @@ public class StartPanelTests : StartTest
         var errors = new List<string>();
         Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) errors.Add(text); };
         Assert.Contains("dropdownChildCrss: 0/2 \"--Orphaned CRSs--\"", Run("send Viewer ManageCrs", "choose dropdownParentCrss 2", "show PanelManageCrs"));
-        string shown = Run("click buttonEditChildCrs", "click buttonDeleteChildCrs", "click buttonNewTransform", "send PanelEditTransform OnOK", "show");
+        string shown = Run("click buttonEditChildCrs", "click buttonDeleteChildCrs", "click buttonNewTransform", "click PanelEditTransform/buttonOK", "show");
         Assert.DoesNotContain("PanelEditParentCrs", shown);
         Assert.DoesNotContain("PanelQuestion", shown);
         Assert.Empty(errors);

@@ -573,22 +573,29 @@ namespace SurveyServer
                 ["IsNative"] = false,
                 ["SurveyId"] = survey["SurveyId"]
             });
+            var conversion = AddConversion(survey, parentId, crsId, (crs["Conversion"] as JObject)?["TransformSteps"] as JArray ?? new JArray());
+            Notify("Crss", "add", crsId, CrsOut(survey, crsId));
+            Notify("CrsConversions", "add", conversion["CrsConversionId"], conversion);
+            return new JObject { ["CrsId"] = crsId, ["CrsConversionId"] = conversion["CrsConversionId"] };
+        }
+
+        JObject AddConversion(JObject survey, long parentId, long crsId, JArray steps)
+        {
             var conversion = new JObject
             {
                 ["CrsConversionId"] = NextId("CrsConversions", "CrsConversionId"),
-                ["TransformSteps"] = (crs["Conversion"] as JObject)?["TransformSteps"] as JArray ?? new JArray(),
+                ["TransformSteps"] = steps,
                 ["IsLocked"] = false,
                 ["CrsIdFrom"] = parentId,
                 ["CrsIdTo"] = crsId,
                 ["SurveyId"] = survey["SurveyId"]
             };
             ((JArray)survey["CrsConversions"]).Add(conversion);
-            Notify("Crss", "add", crsId, CrsOut(survey, crsId));
-            Notify("CrsConversions", "add", conversion["CrsConversionId"], conversion);
-            return new JObject { ["CrsId"] = crsId, ["CrsConversionId"] = conversion["CrsConversionId"] };
+            return conversion;
         }
 
-        // Changes the CRS's title, notes, unit and locality, and the steps of the conversion into it.
+        // Changes the CRS's title, notes, unit and locality, and the steps of the conversion into it:
+        // a null conversion removes it, one sent for a CRS without it links the CRS to its Parent.
         void UpdateCrs(JObject survey, JObject crs)
         {
             long crsId = (long)crs["CrsId"];
@@ -599,8 +606,9 @@ namespace SurveyServer
             }
             var conversion = ConversionTo(survey, crsId);
             var steps = (crs["Conversion"] as JObject)?["TransformSteps"] as JArray;
+            bool removed = conversion != null && crs["Conversion"]?.Type == JTokenType.Null;
             bool stepsChanged = conversion != null && steps != null && !Same(conversion["TransformSteps"], steps);
-            if (stepsChanged && (bool)conversion["IsLocked"])
+            if ((stepsChanged || removed) && (bool)conversion["IsLocked"])
             {
                 throw new SurveyServerException(ErrorCode.CrsConversionIsLocked, (string)stored["Title"]);
             }
@@ -612,6 +620,16 @@ namespace SurveyServer
             {
                 conversion["TransformSteps"] = steps;
                 Notify("CrsConversions", "update", conversion["CrsConversionId"], conversion);
+            }
+            if (removed)
+            {
+                conversion.Remove();
+                Notify("CrsConversions", "del", conversion["CrsConversionId"]);
+            }
+            if (conversion == null && steps != null && crs["Parent"] is JObject parent)
+            {
+                conversion = AddConversion(survey, (long)parent["CrsId"], crsId, steps);
+                Notify("CrsConversions", "add", conversion["CrsConversionId"], conversion);
             }
             Notify("Crss", "update", crsId, CrsOut(survey, crsId));
         }

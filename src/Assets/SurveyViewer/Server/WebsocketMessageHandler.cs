@@ -20,13 +20,16 @@ namespace Assets.SurveyViewer.Server
         {
             Hub.Default.Subscribe<DatabaseChangeMessageHandler>(this, (msg) =>
             {
-                DatabaseChangeMessageQueue.Insert(0, msg);
+                lock (DatabaseChangeMessageQueue)
+                    DatabaseChangeMessageQueue.Insert(0, msg);
             });
         }
 
         private void Update()
         {
             // New messages go in at index 0, so walking from the end publishes the oldest first.
+            // They come in on the websocket's thread, so the queue is locked while it is read.
+            lock (DatabaseChangeMessageQueue)
             for(int n = DatabaseChangeMessageQueue.Count - 1; n >= 0; n--)
             {
                 Hub.Default.Publish(new DatabaseChangeMessage() { DatabaseChange = DatabaseChangeMessageQueue[n].DatabaseChange, RowDataJson = DatabaseChangeMessageQueue[n].RowDataJson});

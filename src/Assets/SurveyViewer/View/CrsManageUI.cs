@@ -193,10 +193,7 @@ namespace Assets.SurveyViewer.View
                 editedCrs.CopyTo(ref crs);
                 optionData.text = crs.Title;
                 dropdownParentCrss.RefreshShownValue();
-                if (!crsToChange.Contains(crs))
-                {
-                    crsToChange.Add(crs);
-                }
+                MarkChanged(crs);
             }
             panelCrsUi.SetActive(true);
         }
@@ -297,11 +294,13 @@ namespace Assets.SurveyViewer.View
                     {
                         crs.Conversion = new CrsConversion();
                     }
-                    crsConversion.CopyTo(crs.Conversion);
-                    if (!crsToAdd.Contains(crs) && !crsToChange.Contains(crs))
+                    // An orphaned CRS is linked by it to the chosen parent.
+                    if (crs.Parent == null)
                     {
-                        crsToChange.Add(crs);
+                        crs.Parent = (dropdownParentCrss.options[dropdownParentCrss.value] as ObjectOptionData).Obj as Crs;
                     }
+                    crsConversion.CopyTo(crs.Conversion);
+                    MarkChanged(crs);
                     LoadTransforms();
                 }
             }
@@ -334,10 +333,7 @@ namespace Assets.SurveyViewer.View
                         if (delete)
                         {
                             crs.Conversion = null;
-                            if (!crsToAdd.Contains(crs) && !crsToChange.Contains(crs))
-                            {
-                                crsToChange.Add(crs);
-                            }
+                            MarkChanged(crs);
                             LoadTransforms();
                         }
                     });
@@ -510,6 +506,15 @@ namespace Assets.SurveyViewer.View
 
         #endregion
 
+        // A CRS still to be added goes up with its changes.
+        private void MarkChanged(Crs crs)
+        {
+            if (!crsToAdd.Contains(crs) && !crsToChange.Contains(crs))
+            {
+                crsToChange.Add(crs);
+            }
+        }
+
         public void OnUploadChanges()
         {
             SetPanelBusy(true);
@@ -634,10 +639,7 @@ namespace Assets.SurveyViewer.View
                 childCrs.Unit = crs.Unit;
                 optionData.text = childCrs.Title;
                 dropdownChildCrss.RefreshShownValue();
-                if (!crsToAdd.Contains(childCrs) && !crsToChange.Contains(childCrs))
-                {
-                    crsToChange.Add(childCrs);
-                }
+                MarkChanged(childCrs);
             }
         }
 
