@@ -86,7 +86,7 @@ public class StartToolTests : StartTest
         Assert.Equal("1.999\t0.001\t1.000\t0.000\t0.444\t0.296\t0.534\n", Run("hold LeftControl", "key C", "release LeftControl", "clipboard"));
         Assert.Contains("\"Measurements copied to clipboard\"", Info());
         // In Site grid (the model moved by (10, 0, 5)) the copy holds the panel's difference.
-        Run("click ButtonCrs", "choose dropdownCRS 1", "click ButtonCrs");
+        Run("click ButtonCrs", "choose dropdownCRS 1", "click PanelCrs/buttonClose");
         Assert.Equal("11.999\t0.001\t6.000\t0.000\t0.444\t0.296\t0.534\n", Run("hold LeftControl", "key C", "release LeftControl", "clipboard"));
         Assert.Equal("11.999,0.001,6.000,0.000,0.444,0.296,0.534\n", Run("choose DropdownClipFormat 1", "hold LeftControl", "key C", "release LeftControl", "clipboard"));
 
