@@ -64,8 +64,11 @@ public class DragPanel : MonoBehaviour, IPointerDownHandler, IDragHandler, IEndD
     private void Update()
     {
         // Clamping every frame pulls the panel back in when the window shrinks or a restored
-        // position lies outside it.
-        ClampPanelToWindow();
+        // position lies outside it; a panel with no parent Canvas has nothing to be kept in.
+        if (panelRectTransform != null)
+        {
+            ClampPanelToWindow();
+        }
     }
 
     public void OnPointerDown(PointerEventData data)

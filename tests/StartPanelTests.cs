@@ -251,5 +251,9 @@ public class StartPanelTests : StartTest
         // A panel on an always-active holder goes where the pointer takes it too.
         Run("click PanelCrs/buttonClose", "click ButtonLoadLocal", "drag-at 200 700 1700 300", "click-at 1700 553", "frames 1");
         Assert.Contains("inactive: PanelLocalSurveys", Show("PanelLocalSurveys"));
+
+        // A panel with no parent Canvas stays as it is.
+        new GameObject("LoosePanel", typeof(RectTransform)).AddComponent<DragPanel>();
+        Assert.DoesNotContain("Untrapped Error!", Run("frames 2", "show"));
     }
 }
