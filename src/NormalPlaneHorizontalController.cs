@@ -77,6 +77,12 @@ public class NormalPlaneHorizontalController : BasePlaneController
                 {
                     ((NormalPlaneHorizontal)ViewerPlane).normalPoint = CrsConverter.UnityToNativeCrsDirection(normal);
                 }
+                else
+                {
+                    // No plane from these points: the next click starts again.
+                    ViewerPlane.planePoints.Clear();
+                    pointIndex = 0;
+                }
 
                 NormalIndicator.SetActive(false);
             }

@@ -73,6 +73,12 @@ public class NormalPlaneVerticalController : BasePlaneController
                     GizmoNormalPoint.transform.position = point;
                     GizmoNormalPoint.transform.forward = -normal;
                 }
+                else
+                {
+                    // No plane from these points: the next click starts again.
+                    ViewerPlane.planePoints.Clear();
+                    pointIndex = 0;
+                }
 
 
                 NormalIndicator.SetActive(false);

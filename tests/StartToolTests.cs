@@ -119,6 +119,22 @@ public class StartToolTests : StartTest
     }
 
     [Fact]
+    public void ANormalPlaneClickedWhereNoPlaneCanBeMadeIsPlacedByTheNextClick()
+    {
+        Start();
+        foreach (var kind in new[] { "NormalPlaneVertical", "NormalPlaneHorizontal" })
+        {
+            // From the top the click meets the box's top, whose normal points straight up.
+            Run("key T", "send Viewer Start" + kind);
+            Clicks("P", 960, 540);
+            Run("key F");
+            Clicks("P", 960, 450);
+        }
+        Run("click ButtonQuit");
+        Assert.Equal(new[] { 2, 4, 5 }, Planes().Select(p => (int)p["planeType"]));
+    }
+
+    [Fact]
     public void ThePlaneMenuClipsFlipsDuplicatesAndDeletesAndDeleteRemovesTheSelectedPlane()
     {
         Start();
