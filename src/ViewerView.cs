@@ -572,6 +572,11 @@ using PubSub;
             };
         }
                 
+        // The tween of SetViewState(Chapter) sends its value alone.
+        public void SetCameraOrthographicSize(float size) {
+            SetCameraOrthographicSize(size, null);
+        }
+
         public void SetCameraOrthographicSize(float size, string prefix) {
             this.GetCamera().orthographicSize = size;           
             this.ShowViewportHeightMessage(prefix);                       

@@ -112,6 +112,17 @@ public class StartViewTests : StartTest
     }
 
     [Fact]
+    public void AChapterTakesTheViewToItsOrthographicSize()
+    {
+        Start();
+        var view = UnityEngine.Object.FindObjectOfType<ViewerView>().GetViewState();
+        view.OrthographicCameraSize = 3f;
+        UnityEngine.Object.FindObjectOfType<Assets.SurveyViewer.Controller.ViewerController>().SetViewState(new Chapter { ViewState = view });
+        Run("frames 1");
+        Assert.Equal(3f, Camera.main.orthographicSize, 3);
+    }
+
+    [Fact]
     public void ModeKeysToggleTheirModes()
     {
         Start();
