@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using System;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
@@ -295,7 +296,7 @@ public class BasePlaneController : MonoBehaviour
                 GUIUtility.systemCopyBuffer = distance.ToString() + "\t" + normal.x.ToString() + "\t" + normal.y.ToString() + "\t" + normal.z.ToString();
                 break;
             case ViewerSettings.ClipboardFormatEnum.CommaSeparated:
-                GUIUtility.systemCopyBuffer = distance.ToString() + "," + normal.x.ToString() + "," + normal.y.ToString() + "," + normal.z.ToString();
+                GUIUtility.systemCopyBuffer = distance.ToString(CultureInfo.InvariantCulture) + "," + normal.x.ToString(CultureInfo.InvariantCulture) + "," + normal.y.ToString(CultureInfo.InvariantCulture) + "," + normal.z.ToString(CultureInfo.InvariantCulture);
                 break;
             case ViewerSettings.ClipboardFormatEnum.JSON:
                 var cp = new ClipboardFormatPlane()

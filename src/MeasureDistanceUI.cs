@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using PubSub;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
@@ -222,9 +223,9 @@ public class MeasureDistanceUI : MonoBehaviour
 					+ "\t" + TextDistance.text.Replace('\t', ',');
 				break;
 			case ViewerSettings.ClipboardFormatEnum.CommaSeparated:
-				GUIUtility.systemCopyBuffer = CrsConverter.GetPointText(CrsConverter.NativeCrsToUnityPoint(firstPoint), false).Replace('\t', ',')
-					+ "," + CrsConverter.GetPointText(CrsConverter.NativeCrsToUnityPoint(secondPoint) - CrsConverter.NativeCrsToUnityPoint(firstPoint), false).Replace('\t', ',')
-					+ "," + TextDistance.text.Replace('\t', ',');
+				GUIUtility.systemCopyBuffer = CrsConverter.GetPointText(CrsConverter.NativeCrsToUnityPoint(firstPoint), false).Replace(NumberFormatInfo.CurrentInfo.NumberDecimalSeparator, ".").Replace('\t', ',')
+					+ "," + CrsConverter.GetPointText(CrsConverter.NativeCrsToUnityPoint(secondPoint) - CrsConverter.NativeCrsToUnityPoint(firstPoint), false).Replace(NumberFormatInfo.CurrentInfo.NumberDecimalSeparator, ".").Replace('\t', ',')
+					+ "," + TextDistance.text.Replace(NumberFormatInfo.CurrentInfo.NumberDecimalSeparator, ".").Replace('\t', ',');
 				break;
 			case ViewerSettings.ClipboardFormatEnum.JSON:
 				float distance = CrsConverter.ConvertUnit(ViewerModel.Instance.CurrentCrs.Unit, Persistence.Instance.Settings.DisplayUnits, Vector3.Distance(CrsConverter.NativeToCurrentCrsVector(firstPoint, false), CrsConverter.NativeToCurrentCrsVector(secondPoint, false)));

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -89,6 +90,10 @@ public class StartToolTests : StartTest
         Run("click ButtonCrs", "choose dropdownCRS 1", "click PanelCrs/buttonClose");
         Assert.Equal("11.999\t0.001\t6.000\t0.000\t0.444\t0.296\t0.534\n", Run("hold LeftControl", "key C", "release LeftControl", "clipboard"));
         Assert.Equal("11.999,0.001,6.000,0.000,0.444,0.296,0.534\n", Run("choose DropdownClipFormat 1", "hold LeftControl", "key C", "release LeftControl", "clipboard"));
+        // With a decimal comma in the culture the decimals still have a point.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        Assert.Equal("11.999,0.001,6.000,0.000,0.444,0.296,0.534\n", Run("hold LeftControl", "key C", "release LeftControl", "clipboard"));
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
         Assert.Contains("TextDistance: \"1'9.0\"\"", Run("choose PanelMeasure/dropdownUnits 4", "show PanelMeasure"));
         Assert.Contains("dropdownUnits: 4/5", Show("PanelSettings"));
@@ -111,6 +116,9 @@ public class StartToolTests : StartTest
         }
         Assert.Equal("0.8333333\t0\t0\t1\n", Run("hold LeftControl", "key C", "release LeftControl", "clipboard"));
         Assert.Contains("\"Plane Copied to Clipboard\"", Info());
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        Assert.Equal("0.8333333,0,0,1\n", Run("choose DropdownClipFormat 1", "hold LeftControl", "key C", "release LeftControl", "clipboard"));
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
         // Model x = 2 is the front face; the horizontal planes lie at the height clicked.
         Run("click ButtonQuit");
