@@ -288,7 +288,7 @@ public class BasePlaneController : MonoBehaviour
         var copyPlane = CrsConverter.NativePlaneToCurrentCrs(ViewerPlane.plane);
 
         var distance = -CrsConverter.ConvertUnit(ViewerModel.Instance.CurrentCrs.Unit, Persistence.Instance.Settings.DisplayUnits, copyPlane.distance);
-        var normal = CrsConverter.ConvertUnit(ViewerModel.Instance.CurrentCrs.Unit, Persistence.Instance.Settings.DisplayUnits, copyPlane.normal);
+        var normal = copyPlane.normal;
 
         switch (Persistence.Instance.Settings.ClipboardFormat)
         {

@@ -119,6 +119,8 @@ public class StartToolTests : StartTest
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         Assert.Equal("0.8333333,0,0,1\n", Run("choose DropdownClipFormat 1", "hold LeftControl", "key C", "release LeftControl", "clipboard"));
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        // In inches the distance is in inches and the normal stays a unit vector.
+        Assert.Equal("32.8084\t0\t0\t1\n", Run("choose DropdownClipFormat 0", "choose PanelSettings/dropdownUnits 3", "hold LeftControl", "key C", "release LeftControl", "clipboard"));
 
         // Model x = 2 is the front face; the horizontal planes lie at the height clicked.
         Run("click ButtonQuit");
