@@ -292,7 +292,7 @@ using PubSub;
                 if (Input.GetMouseButton(RightMouseButton)) {
                     RotateCameraHorizontal(mouseMovement.x * MouseSensitivity * 5f);
                     RotateCameraVertical(-mouseMovement.y * MouseSensitivity * 5f);
-                    if (mouseMovement.y + mouseMovement.x > 0)
+                    if (mouseMovement.magnitude > 0)
                         viewerController.SetDirty(true);
                 }                               
                 
@@ -1179,7 +1179,7 @@ using PubSub;
                     horiz *= RotationDegreesSlow;
                 }
 
-                if (vert > 0 || horiz > 0) {
+                if (vert != 0 || horiz != 0) {
                     viewerController.SetDirty(true);
                 }
 
@@ -1297,8 +1297,8 @@ using PubSub;
 
 
                 message = string.Format("Viewport size: {0:N2}{2} x {1:N2}{2}",
-                    CrsConverter.FloatFeetToFeetInchesString((CrsConverter.ConvertUnit(ViewerModel.Instance.CurrentCrs.Unit, Persistence.Instance.Settings.DisplayUnits, GetCamera().orthographicSize * 2f))),
                     CrsConverter.FloatFeetToFeetInchesString((CrsConverter.ConvertUnit(ViewerModel.Instance.CurrentCrs.Unit, Persistence.Instance.Settings.DisplayUnits, GetCamera().orthographicSize * 2 * GetCamera().aspect))),
+                    CrsConverter.FloatFeetToFeetInchesString((CrsConverter.ConvertUnit(ViewerModel.Instance.CurrentCrs.Unit, Persistence.Instance.Settings.DisplayUnits, GetCamera().orthographicSize * 2f))),
                     CrsConverter.LengthUnitToString(Persistence.Instance.Settings.DisplayUnits));
             }
             else
@@ -1382,6 +1382,7 @@ using PubSub;
 					}
 				}
                 else {
+                    Vector3 translation = p_Velocity;
                     if (keyBoardKeys[KeyCode.W].CheckKey()) {
                         p_Velocity += GetCamera().transform.forward * CameraMoveIncrement();
                         viewerController.SetDirty(true);
@@ -1401,7 +1402,8 @@ using PubSub;
                     }
                                     
                     if (IsSpeedupKeyDown()) {
-                        p_Velocity *= ZoomSpeedFast;
+                        // Only the zoom goes faster; the translation before it has its own speed.
+                        p_Velocity = translation + (p_Velocity - translation) * ZoomSpeedFast;
                     }
                 }
             }            
