@@ -97,6 +97,10 @@ public class GizmoNormalPoint : MonoBehaviour
 
     private void OnDisable()
     {
+        if (dragging)
+        {
+            OnDisableMouse.Invoke(false);
+        }
         dragging = false;
     }
 }

@@ -67,16 +67,16 @@ public class GizmoSingleAxis : MonoBehaviour
             v = Vector3.Project(v, transform.right);
             transform.position = startPos + v;
 
-            if (Input.GetMouseButtonUp(0))
-            {
-                SetFalse();
-                return;
-            }
-
             if (transform.position != lastPos)
             {
                 OnMove.Invoke(transform.position - lastPos);
                 lastPos = transform.position;
+            }
+
+            if (Input.GetMouseButtonUp(0))
+            {
+                SetFalse();
+                return;
             }
 
         }

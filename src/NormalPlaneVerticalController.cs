@@ -102,6 +102,7 @@ public class NormalPlaneVerticalController : BasePlaneController
         ViewerPlane.planePoints.Add(CrsConverter.UnityToNativeCrsPoint(pos));
         ViewerPlane.planePoints.Add(CrsConverter.UnityToNativeCrsPoint(pos + normal));
         ViewerPlane.planePoints.Add((CrsConverter.UnityToNativeCrsPoint(pos) + CrsConverter.CurrentToNativeCrsVector(new Vector3(0, 0, 1), true)));
+        ((NormalPlaneVertical)ViewerPlane).normalPoint = CrsConverter.UnityToNativeCrsDirection(normal);
         base.MovePoint(transform);
     }
 
