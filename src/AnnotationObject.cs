@@ -292,7 +292,7 @@ public class AnnotationObject : MonoBehaviour
             }
 
             if (materialIndex != -1)
-                material = renderer.materials[materialIndex];
+                material = renderer.sharedMaterials[materialIndex];
         }
         return material;
 

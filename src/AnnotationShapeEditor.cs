@@ -444,6 +444,10 @@ public class AnnotationShapeEditor :  MonoBehaviour
         {
             foreach (Annotation annotation in viewerController.annotationController.annotations)
             {
+                if (annotation.gameObject == null)
+                {
+                    continue;
+                }
                 AnnotationObject annotationObject = annotation.gameObject.GetComponent<AnnotationObject>();
                 annotationObject.OnClickEvent.RemoveAllListeners();
             }

@@ -56,8 +56,10 @@ namespace Assets.HSVPicker
         /// </summary>
         public void UpdateList(IEnumerable<UnityEngine.Color> colors)
         {
+            // Read before clearing, as the colours may come from Colors itself.
+            var newColors = new List<UnityEngine.Color>(colors);
             Colors.Clear();
-            Colors.AddRange(colors);
+            Colors.AddRange(newColors);
             if (OnColorsUpdated != null)
                 OnColorsUpdated(Colors);
         }
