@@ -313,18 +313,21 @@ public class ApiClient
         // Refresh the token if expired (in the last 5 minutes)
         if (GetTokenExpiryTime() <= (DateTime.Now + new TimeSpan(0, 5, 0)))
         {
+            // No caller can receive an exception from this async void method, often run on a
+            // timer or socket thread, so a failed renewal is logged and the socket stays closed.
             try
             {
                 await RefreshToken();
             }
-            catch (SurveyServerException)
+            catch (SurveyServerException ex)
             {
-                throw;
+                Log.Error("Exception refreshing token for websocket " + ex.ErrorName + " " + ex.ErrorDetails);
+                return;
             }
             catch (Exception ex)
             {
-                throw new SurveyServerException(ApiUtils.ErrorCode.UserMustLogin, ex.ToString());
-
+                Log.Error("Exception refreshing token for websocket " + ex.ToString());
+                return;
             }
         }
 
@@ -409,12 +412,20 @@ public class ApiClient
         webSocketClientSharp.OnClose += (sender, e) =>
         {
             Log.Debug("WebSocket OnClose triggered, reason: " + e.Reason + " code: " + e.Code);
-            // Unclean closes and the Away code (1001) count as drops and reconnect at once; a
-            // clean close with any other code leaves the socket closed.
+            // Unclean closes and the Away code (1001) count as drops and reconnect after a pause of
+            // five seconds on another thread, so a server that stays unreachable is tried again
+            // every five seconds; a socket replaced or closed on purpose meanwhile is left alone.
+            // A clean close with any other code leaves the socket closed.
             if (!e.WasClean || e.Code == (ushort)CloseStatusCode.Away)
             {
                 Log.Debug("WebSocket Closed unintentionally , reopenning");
-                OpenWebSocket();
+                Task.Delay(5000).ContinueWith(t =>
+                {
+                    if (sender == webSocketClientSharp)
+                    {
+                        OpenWebSocket();
+                    }
+                });
             }
         };
         webSocketClientSharp.OnMessage += (sender, e) =>

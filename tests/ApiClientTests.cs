@@ -2,6 +2,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Amazon.Extensions.CognitoAuthentication;
 using Newtonsoft.Json;
 using PubSub;
@@ -171,5 +174,49 @@ public class ApiClientTests : ApiClientTestBase
         Assert.Null(Api.cognitoUser);
         server.PostNotice("after");
         Assert.False(WaitFor(() => { lock (texts) return texts.Contains("after"); }, 2));
+    }
+
+    [Fact]
+    public void ADroppedSocketIsOpenedAgainAfterAPauseAndAFailedRenewalThenLeavesItClosed()
+    {
+        // The socket's address takes each connection and drops it at once.
+        int tries = 0;
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    listener.AcceptTcpClient().Close();
+                    Interlocked.Increment(ref tries);
+                }
+            }
+            catch (SocketException)
+            {
+                // stopped at the end of the test
+            }
+        }) { IsBackground = true }.Start();
+        try
+        {
+            Run(() => Api.Initialise(null));
+            Api.WebSocketUrl = "wss://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            Login("admin");
+            Thread.Sleep(1000);
+            Assert.Equal(1, tries);
+            Assert.True(WaitFor(() => tries == 2, 10));
+
+            // The next try needs a new token, and the renewal is refused.
+            var old = Api.cognitoUser.SessionTokens;
+            Api.cognitoUser.SessionTokens = new CognitoUserSession("stale", "stale", "stale", old.IssuedTime, DateTime.Now.AddMinutes(4));
+            Thread.Sleep(6000);
+            Assert.Equal(2, tries);
+        }
+        finally
+        {
+            listener.Stop();
+            SetApiUrl(server.ApiUrl);
+        }
     }
 }
