@@ -60,6 +60,8 @@ namespace Assets.SurveyViewer
         {
             Load();
             _settings.SaveEvent += Save;
+            // Load also reads the proxy settings, so InitialiseProxy never runs to attach this.
+            _proxySettings.SaveEvent += Save;
             try
             {
                 Caching.ClearCache();

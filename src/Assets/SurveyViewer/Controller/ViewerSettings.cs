@@ -304,7 +304,7 @@ namespace Assets.SurveyViewer.Controller
                 var crs = meta.CRSs.Find(m => m.CrsId == meta.DefaultCrsId);
                 if (crs != null)
                 {
-                    Persistence.Instance.Settings.SetDefaultCrsForModel(ViewerModel.Instance.CurrentMeta, crs);
+                    Persistence.Instance.Settings.SetDefaultCrsForModel(meta, crs);
                     return crs;
                 }
             }
