@@ -379,7 +379,8 @@ public class ApiClient
         int port;
 
         GetProxyHost(WebSocketUrl.Replace("wss://", "https://") , out proxyUrl, out port);
-        string proxyaddress = "http://" + proxyUrl + ":" + port.ToString();
+        // A port of -1 means none was found, so the address is left without one.
+        string proxyaddress = "http://" + proxyUrl + (port > -1 ? ":" + port.ToString() : "");
 
         if (!string.IsNullOrEmpty(proxyUrl))
         {

@@ -1,10 +1,13 @@
 // ApiClient's proxy routes, set in proxy.settings as the viewer keeps them: a manual proxy and a
 // PAC script served on this machine.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json;
 using UnityEngine;
 using Xunit;
@@ -82,6 +85,55 @@ public class ProxyTests : ApiClientTestBase
         Assert.Equal(ErrorCode.ErrorGettingSurveyList, Refused(() => Api.GetSurveys()).ErrorCode);
         SetApiUrl(ApiHostUrl);
         Assert.Equal(ErrorCode.FailedToInitialiseApiClient, Refused(() => Api.GetSurveys()).ErrorCode);
+    }
+
+    [Fact]
+    public void ManualProxyWithoutAPortCarriesTheSocket()
+    {
+        // A proxy that only tunnels, as the socket asks it to.
+        var tunnels = new List<string>();
+        var proxy = new TcpListener(IPAddress.Loopback, 0);
+        proxy.Start();
+        new Thread(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var client = proxy.AcceptTcpClient().GetStream();
+                    string head = "";
+                    int b;
+                    while (!head.EndsWith("\r\n\r\n") && (b = client.ReadByte()) >= 0)
+                        head += (char)b;
+                    lock (tunnels) tunnels.Add(head.Split(' ')[0] + " " + head.Split(' ')[1]);
+                    var target = new TcpClient("127.0.0.1", int.Parse(head.Split(' ')[1].Split(':')[1])).GetStream();
+                    byte[] ok = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                    client.Write(ok, 0, ok.Length);
+                    client.CopyToAsync(target);
+                    target.CopyToAsync(client);
+                }
+            }
+            catch (Exception)
+            {
+                // stopped at the end of the test
+            }
+        }) { IsBackground = true }.Start();
+        var texts = new List<string>();
+        PubSub.Hub.Default.Subscribe<TextMessage>(this, m => { lock (texts) texts.Add(m.Text); });
+        try
+        {
+            Run(() => Api.Initialise(null));
+            // The port given in the address, the port field left empty.
+            SetProxy(new ProxySettings { ProxyAddress = "127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port });
+            Login("admin");
+            server.PostNotice("through the proxy");
+            Assert.True(WaitFor(() => { lock (texts) return texts.Contains("through the proxy"); }, 10));
+            Assert.Equal(new[] { "CONNECT " + new Uri(server.WssUrl).Authority }, tunnels);
+        }
+        finally
+        {
+            proxy.Stop();
+        }
     }
 
     [Fact]
