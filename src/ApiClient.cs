@@ -1130,7 +1130,10 @@ public class ApiClient
             await Initialise();
         }
 
-        using (var provider = new AmazonCognitoIdentityProviderClient(new AnonymousAWSCredentials(), AwsRegion))
+        var config = new AmazonCognitoIdentityProviderConfig();
+        config.RegionEndpoint = AwsRegion;
+        ApplyProxy(config);
+        using (var provider = new AmazonCognitoIdentityProviderClient(new AnonymousAWSCredentials(), config))
         {
 
             var request = new ForgotPasswordRequest() { ClientId = UserPoolClientId,
@@ -1170,7 +1173,7 @@ public class ApiClient
         var config = new AmazonCognitoIdentityProviderConfig();
         config.RegionEndpoint = AwsRegion;
         ApplyProxy(config);
-        var provider = new AmazonCognitoIdentityProviderClient(new AnonymousAWSCredentials(), config);
+        using var provider = new AmazonCognitoIdentityProviderClient(new AnonymousAWSCredentials(), config);
 
         var request = new ConfirmForgotPasswordRequest()
         {
