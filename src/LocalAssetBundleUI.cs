@@ -91,6 +91,11 @@ public class LocalAssetBundleUI : MonoBehaviour
 
     public void OnLoad()
     {
+        // Nothing is chosen while no standalone bundle is listed.
+        if (currentId == null)
+        {
+            return;
+        }
         UiUtils.EnableButton(loadButton, false);
         previousBundles.enabled = false;
         closeButton.gameObject.SetActive(false);
@@ -231,7 +236,7 @@ public class LocalAssetBundleUI : MonoBehaviour
 
             PubSub.Hub.Default.Publish(new Assets.SurveyViewer.Model.LoadOrUnloadModel
             {
-                IsLoading = true
+                IsLoading = false
             });
             
             currentBundle.Unload(true);
