@@ -1,5 +1,6 @@
 using Assets.SurveyViewer.View;
 using System;
+using System.Collections.Concurrent;
 using UnityEngine;
 using UnityEngine.UI;
 namespace Assets.SurveyViewer.Controller
@@ -30,18 +31,18 @@ namespace Assets.SurveyViewer.Controller
         {
             PubSub.Hub.Default.Subscribe<TextMessage>(this, (msg) =>
             {
-                textMessage = msg;
+                textMessages.Enqueue(msg);
 
             });
         }
-        TextMessage textMessage = null;
+        // Queued, as they come in on the websocket's thread and several may come within a frame.
+        ConcurrentQueue<TextMessage> textMessages = new ConcurrentQueue<TextMessage>();
         // Update is called once per frame
         void Update()
         {
-            if (textMessage != null)
+            while (textMessages.TryDequeue(out TextMessage textMessage))
             {
                 ShowMessage(textMessage.From, textMessage.Text, textMessage.TextMessageType);
-                textMessage = null;
             }
 
         }
@@ -164,7 +165,10 @@ namespace Assets.SurveyViewer.Controller
                 browserView.SetWindowType(windowType);
                 return browserView;
             }
-            catch { }
+            catch (Exception exp)
+            {
+                Debug.LogError("Exception in ShowBrowserView " + exp.ToString());
+            }
             return null;
         }
         public void ShowUpgradeView(string url, BrowserPosition position, string newVersion, BrowserWindowType browserWindowType, string newTitle)
@@ -187,7 +191,10 @@ namespace Assets.SurveyViewer.Controller
                 }
                 browserView.LatestVersion = newVersion;
             }
-            catch { }
+            catch (Exception exp)
+            {
+                Debug.LogError("Exception in ShowUpgradeView " + exp.ToString());
+            }
         }
         public void ShowMessage(string title, string message, TextMessageType type = TextMessageType.None)
         {
