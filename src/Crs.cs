@@ -29,7 +29,7 @@ public class Crs
         var isEqual = IsLocal == otherCrs.IsLocal &&
                IsNative == otherCrs.IsNative &&
                Notes == otherCrs.Notes &&
-               object.Equals(Parent, otherCrs.Parent) &&
+               (Parent == otherCrs.Parent || (Parent != null && Parent.IsEqualTo(otherCrs.Parent))) &&
                Title == otherCrs.Title &&
                Unit == otherCrs.Unit;
           

@@ -117,7 +117,9 @@ public class StartPanelTests : StartTest
     {
         NoServer();
         Start();
-        string shown = Run("click ButtonCrs", "choose dropdownCRS 1", "click buttonEdit", "show PanelEditCrs");
+        // Unchanged, nothing is sent: the panel is not busy.
+        Assert.Contains("dropdownCRS: 1/3 \"Site grid\"\n", Run("click ButtonCrs", "choose dropdownCRS 1", "click buttonEdit", "click PanelEditCrs/buttonOK", "show PanelCrs"));
+        string shown = Run("click buttonEdit", "show PanelEditCrs");
         Assert.Contains("inputCrsTitle: \"Site grid\"", shown);
         Assert.Contains("textBaseCrs: \"Box model\"", shown);
         Assert.Contains("inputTranslate: \"10.000 , 0.000 , 5.000\"", shown);
