@@ -100,6 +100,7 @@ public class Crs
     {
         destinationCrs.IsLocal = IsLocal;
         destinationCrs.Notes = Notes;
+        destinationCrs.Parent = null;
         if (Parent != null)
         {
             destinationCrs.Parent = new Crs();
@@ -107,6 +108,7 @@ public class Crs
         }
         destinationCrs.Title = Title;
         destinationCrs.CrsId = CrsId;
+        destinationCrs.SurveyId = SurveyId;
         destinationCrs.Unit = Unit;
         destinationCrs.IsNative = IsNative;
         destinationCrs.IsLocked = IsLocked;
