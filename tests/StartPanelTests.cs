@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
 
@@ -11,6 +13,15 @@ public class StartPanelTests : StartTest
 
     // No server session: the viewer's calls to the server are refused at once.
     static void NoServer() => SurveyServerFixture.SetApiUrl("http://127.0.0.1:" + SurveyServerFixture.FreePort() + "/v2");
+
+    // A server that takes the viewer's calls and answers none: they fail once it stops.
+    static TcpListener SilentServer()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        SurveyServerFixture.SetApiUrl("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/v2");
+        return listener;
+    }
 
     static string Popup()
     {
@@ -115,7 +126,7 @@ public class StartPanelTests : StartTest
     [Fact]
     public void EditingACrsRefusesBadFieldsAndStepsAndEndsInTheServersError()
     {
-        NoServer();
+        var server = SilentServer();
         Start();
         // Unchanged, nothing is sent: the panel is not busy.
         Assert.Contains("dropdownCRS: 1/3 \"Site grid\"\n", Run("click ButtonCrs", "choose dropdownCRS 1", "click buttonEdit", "click PanelEditCrs/buttonOK", "show PanelCrs"));
@@ -143,10 +154,15 @@ public class StartPanelTests : StartTest
         Assert.Contains("textCrsUnits: \"ft\"", shown);
         Near(new Vector3(10f, 5f, 0f), ViewerModel.Instance.CurrentModel.transform.position);
         Near(Vector3.one * 2f, ViewerModel.Instance.CurrentModel.transform.localScale);
+        server.Stop();
         shown = Popup();
         Assert.Contains("textTitle: \"Error updating CRS\"", shown);
         Assert.Contains("textMessage: \"Initial contact to server failed: ", shown);
-        Assert.Contains("dropdownCRS: 1/3 \"Site grid 2\"\n", Show("PanelCrs"));
+        // The refused edit is undone.
+        shown = Show("PanelCrs");
+        Assert.Contains("dropdownCRS: 1/3 \"Site grid\"\n", shown);
+        Assert.Contains("textNotes: \"Site origin\"", shown);
+        Near(Vector3.one, ViewerModel.Instance.CurrentModel.transform.localScale);
     }
 
     [Fact]
@@ -167,7 +183,7 @@ public class StartPanelTests : StartTest
     [Fact]
     public void DeletingACrsIsRefusedForTheNativeOneAndOneWithADerivedCrsElseAsked()
     {
-        NoServer();
+        var server = SilentServer();
         Start();
         Assert.Contains("not interactable: buttonDelete", Run("click ButtonCrs", "click buttonDelete"));
         Run("choose dropdownCRS 1", "click buttonDelete");
@@ -180,8 +196,10 @@ public class StartPanelTests : StartTest
 
         Assert.Contains("dropdownCRS: 1/2 \"Site grid\"", Run("click buttonDelete", "click OK", "show PanelCrs"));
         Assert.Equal("Site grid", ViewerModel.Instance.CurrentCrs.Title);
+        server.Stop();
         Assert.Contains("textTitle: \"Error updating CRS\"", Popup());
-        Assert.Contains("dropdownCRS: 1/2 \"Site grid\"\n", Show("PanelCrs"));
+        // The refused delete puts the entry back.
+        Assert.Contains("dropdownCRS: 1/3 \"Site grid\"\n", Show("PanelCrs"));
     }
 
     [Fact]

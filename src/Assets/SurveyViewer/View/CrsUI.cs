@@ -257,9 +257,12 @@ namespace Assets.SurveyViewer.View
                     var localCrs = (Crs)o.Obj;
                     // Only a real change is applied: the option's Crs is updated through CopyTo,
                     // its title and the info panel are refreshed, the view is re-applied, and then
-                    // the edited crs is sent with the current survey.
+                    // the edited crs is sent with the current survey; if the server refuses it, the
+                    // old values are put back.
                     if(!localCrs.IsEqualTo(crs))
                     {
+                        var oldCrs = new Crs();
+                        localCrs.CopyTo(ref oldCrs);
                         crs.CopyTo(ref localCrs);
                         o.text = localCrs.Title;
                         dropdownCRS.RefreshShownValue();
@@ -274,10 +277,16 @@ namespace Assets.SurveyViewer.View
                         }
                         catch (SurveyServerException e)
                         {
+                            oldCrs.CopyTo(ref localCrs);
+                            LoadCRss();
+                            Hub.Default.Publish(new ApplyCrsToView() { crs = ViewerModel.Instance.CurrentCrs });
                             PopupMessageUI.ShowMessage("Error updating CRS", ApiUtils.ReportError(e));
                         }
                         catch (Exception e)
                         {
+                            oldCrs.CopyTo(ref localCrs);
+                            LoadCRss();
+                            Hub.Default.Publish(new ApplyCrsToView() { crs = ViewerModel.Instance.CurrentCrs });
                             PopupMessageUI.ShowMessage("Error updating CRS", e.Message);
                         }
                         SetPanelBusy(false);
@@ -389,7 +398,8 @@ namespace Assets.SurveyViewer.View
                 {
                     var crs = (Crs)currentOption.Obj;
 
-                    // The option is removed before the server call so the list updates at once.
+                    // The option is removed before the server call so the list updates at once;
+                    // a failed delete puts it back.
                     var current = dropdownCRS.value;
                     dropdownCRS.options.RemoveAt(dropdownCRS.value);
                     // Selection moves to the previous entry: deleting index 2 of four options
@@ -411,10 +421,12 @@ namespace Assets.SurveyViewer.View
                     }
                     catch (SurveyServerException e)
                     {
+                        dropdownCRS.options.Insert(current, currentOption);
                         PopupMessageUI.ShowMessage("Error updating CRS", ApiUtils.ReportError(e));
                     }
                     catch (Exception e)
                     {
+                        dropdownCRS.options.Insert(current, currentOption);
                         PopupMessageUI.ShowMessage("Error updating CRS", e.Message);
                     }
                     SetPanelBusy(false);
