@@ -409,7 +409,7 @@ namespace Assets.SurveyViewer.View
                         dropdownCRS.value = current - 1;
                     }
 
-                    ShowCrsInfo(crs);
+                    ShowCrsInfo((Crs)((ObjectOptionData)dropdownCRS.options[dropdownCRS.value]).Obj);
                     // ApplyCrs then makes the newly selected entry current before the delete
                     // request is sent.
                     ApplyCrs();
@@ -499,8 +499,8 @@ namespace Assets.SurveyViewer.View
             if(o != null)
             {
                 // Same sprite LoadCRss gives locked CRSs, so the list marks this entry without a
-                // reload; OnUnlock clears it.
-                o.image = imageItemLocked.sprite;
+                // reload once it is locked; OnUnlock clears it once unlocked.
+                o.image = ((Crs)o.Obj).IsLocked ? imageItemLocked.sprite : null;
                 dropdownCRS.RefreshShownValue();
             }
 
@@ -518,7 +518,7 @@ namespace Assets.SurveyViewer.View
 
             if (o != null)
             {
-                o.image = null;
+                o.image = ((Crs)o.Obj).IsLocked ? imageItemLocked.sprite : null;
                 dropdownCRS.RefreshShownValue();
             }
 
