@@ -293,7 +293,7 @@ public class ViewerModel
                 {
                     survey.Crss.RemoveAt(ix);
 
-                    if (CurrentCrs != null && CurrentSurvey != null && CurrentCrs.CrsId == msg.DatabaseChange.Id)
+                    if (CurrentCrs != null && CurrentSurvey != null && CurrentCrs.CrsId == msg.DatabaseChange.Id && CurrentSurvey.Crss.Count > 0)
                     {
                         CurrentCrs = CurrentSurvey.Crss[0];
                         PubSub.Hub.Default.Publish(new ApplyCrsToView() { crs = CurrentCrs });
