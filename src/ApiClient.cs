@@ -477,7 +477,7 @@ public class ApiClient
 
             // The raw JObject is kept so the RowData object can be passed on as JSON text, and
             // subscribers can deserialise the row into their own model type.
-            JObject jObject1 = JObject.Parse(msg);
+            JObject messageObject = JObject.Parse(msg);
 
             // Take the base message then re-parse it to more concrete classes depending on the reported action
             BaseMessage baseMessage = JsonConvert.DeserializeObject<BaseMessage>(msg);
@@ -521,7 +521,7 @@ public class ApiClient
                                     Hub.Default.Publish(new DatabaseChangeMessageHandler()
                                     {
                                         DatabaseChange = databaseRowUpdate,
-                                        RowDataJson = jObject1["RowData"].ToString()
+                                        RowDataJson = messageObject["RowData"].ToString()
                                     });
                                     break;
 
@@ -532,7 +532,7 @@ public class ApiClient
                                     Hub.Default.Publish(new DatabaseChangeMessageHandler()
                                     {
                                         DatabaseChange = databaseRowAdd,
-                                        RowDataJson = jObject1["RowData"].ToString()
+                                        RowDataJson = messageObject["RowData"].ToString()
 
                                     });
                                     break;
@@ -1026,7 +1026,7 @@ public class ApiClient
             challengeResponses.Add("NEW_PASSWORD", newPassword);
             challengeResponses.Add("USERNAME", username);
 
-            var response = new RespondToAuthChallengeRequest()
+            var request = new RespondToAuthChallengeRequest()
             {
                 ChallengeName = ChallengeNameType.NEW_PASSWORD_REQUIRED,
                 ChallengeResponses = challengeResponses,
@@ -1034,7 +1034,7 @@ public class ApiClient
                 ClientId = UserPoolClientId
             };
 
-            var challenge = await provider.RespondToAuthChallengeAsync(response);
+            var challenge = await provider.RespondToAuthChallengeAsync(request);
         }
     }
 
