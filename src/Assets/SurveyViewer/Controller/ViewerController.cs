@@ -134,11 +134,11 @@ namespace Assets.SurveyViewer.Controller
                     Persistence.Instance.Settings.DisplayUnits,
                     ModelMaths.UnityToModelPosition(point)
                     );
-                    var output1 = new Model.ClipboardFormatPoint();
-                    output1.CRS = ViewerModel.Instance.CurrentCrs.Title;
-                    output1.Unit = CrsConverter.LengthUnitToString(Persistence.Instance.Settings.DisplayUnits == LengthUnit.footInches ? LengthUnit.foot : Persistence.Instance.Settings.DisplayUnits);
-                    output1.Point = new float[] { overallPosition.x, overallPosition.y, overallPosition.z };
-                    output = Newtonsoft.Json.Linq.JObject.FromObject(output1).ToString();
+                    var clipboardPoint = new Model.ClipboardFormatPoint();
+                    clipboardPoint.CRS = ViewerModel.Instance.CurrentCrs.Title;
+                    clipboardPoint.Unit = CrsConverter.LengthUnitToString(Persistence.Instance.Settings.DisplayUnits == LengthUnit.footInches ? LengthUnit.foot : Persistence.Instance.Settings.DisplayUnits);
+                    clipboardPoint.Point = new float[] { overallPosition.x, overallPosition.y, overallPosition.z };
+                    output = Newtonsoft.Json.Linq.JObject.FromObject(clipboardPoint).ToString();
                     break;
             }
             GUIUtility.systemCopyBuffer = output;
