@@ -15,8 +15,7 @@ public class GetVersion : MonoBehaviour
     // Start is called before the first frame update
     void Start()
     {
-        string v = Application.version.Replace("dirty", "d");
-        version.text = v;
+        version.text = Application.version.Replace("dirty", "d");
     }
 
     // Update is called once per frame
