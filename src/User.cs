@@ -24,6 +24,6 @@ public class User
 
     public bool HasPermission( uint permission)
     {
-        return (((UInt64)permission) & Permissions) != 0;
+        return (permission & Permissions) != 0;
     }
 }
