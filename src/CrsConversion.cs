@@ -84,14 +84,14 @@ public class CrsConversion
                         result.Z += -translate.z;
                     }
 
-                    var qx1 = System.Numerics.Quaternion.CreateFromAxisAngle(new System.Numerics.Vector3(0, 0, 1), Mathf.PI * -euler.z / 180);
-                    result = System.Numerics.Vector3.Transform(result, qx1);
+                    var qz1 = System.Numerics.Quaternion.CreateFromAxisAngle(new System.Numerics.Vector3(0, 0, 1), Mathf.PI * -euler.z / 180);
+                    result = System.Numerics.Vector3.Transform(result, qz1);
                 
                     var qy1 = System.Numerics.Quaternion.CreateFromAxisAngle(new System.Numerics.Vector3(0, 1, 0), Mathf.PI * -euler.y / 180);
                     result = System.Numerics.Vector3.Transform(result, qy1);
                 
-                    var qz1 = System.Numerics.Quaternion.CreateFromAxisAngle(new System.Numerics.Vector3(1, 0, 0), Mathf.PI * -euler.x / 180);
-                    result = System.Numerics.Vector3.Transform(result, qz1);
+                    var qx1 = System.Numerics.Quaternion.CreateFromAxisAngle(new System.Numerics.Vector3(1, 0, 0), Mathf.PI * -euler.x / 180);
+                    result = System.Numerics.Vector3.Transform(result, qx1);
                 
                     break;
                 case TransformStepType.EulerXYZRightHanded:
@@ -326,12 +326,12 @@ public class CrsConversion
                     
                     ModelMaths.ScaleGameObjectInModelSpace(transform, Reciprocal(scale));
                     ModelMaths.TranslateGameObjectInModelSpace(transform,-translate);
-                    Vector3 eule = new Vector3(euler.x, 0, 0);
-                    Vector3 eulx = new Vector3(0, euler.y, 0);
-                    Vector3 eulz = new Vector3(0, 0, euler.z);
-                    transform.Rotate(-ModelMaths.ModelToUnityEulerRotation(eulz),Space.World);
-                    transform.Rotate(-ModelMaths.ModelToUnityEulerRotation(eulx), Space.World);
-                    transform.Rotate(-ModelMaths.ModelToUnityEulerRotation(eule),Space.World);
+                    Vector3 matrixEulerX = new Vector3(euler.x, 0, 0);
+                    Vector3 matrixEulerY = new Vector3(0, euler.y, 0);
+                    Vector3 matrixEulerZ = new Vector3(0, 0, euler.z);
+                    transform.Rotate(-ModelMaths.ModelToUnityEulerRotation(matrixEulerZ),Space.World);
+                    transform.Rotate(-ModelMaths.ModelToUnityEulerRotation(matrixEulerY), Space.World);
+                    transform.Rotate(-ModelMaths.ModelToUnityEulerRotation(matrixEulerX),Space.World);
                     
                     break;
                 case TransformStepType.EulerXYZRightHanded:
