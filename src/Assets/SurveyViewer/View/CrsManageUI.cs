@@ -122,8 +122,8 @@ namespace Assets.SurveyViewer.View
                     int selected = 0;
                     foreach (AssetBundleMeta assetBundle in survey.AssetBundles)
                     {
-                        ObjectOptionData optionData1 = new ObjectOptionData(assetBundle.Title, assetBundle);
-                        dropdownModels.options.Add(optionData1);
+                        ObjectOptionData modelOption = new ObjectOptionData(assetBundle.Title, assetBundle);
+                        dropdownModels.options.Add(modelOption);
                         if (previousSelection == assetBundle.Title)
                         {
                             selected = i;
@@ -162,8 +162,8 @@ namespace Assets.SurveyViewer.View
                 int selected = 0;
                 foreach (Crs crs in model.CRSs)
                 {
-                    ObjectOptionData optionData1 = new ObjectOptionData(crs.Title, crs);
-                    dropdownParentCrss.options.Add(optionData1);
+                    ObjectOptionData crsOption = new ObjectOptionData(crs.Title, crs);
+                    dropdownParentCrss.options.Add(crsOption);
                 }
 
                 if (dropdownParentCrss.options.Count > 0)
@@ -364,8 +364,8 @@ namespace Assets.SurveyViewer.View
                 {
                     if (crs.Parent != null && crs.Parent.CrsId == parentCrs.CrsId)
                     {
-                        ObjectOptionData optionData1 = new ObjectOptionData(crs.Title, crs);
-                        dropdownChildCrss.options.Add(optionData1);
+                        ObjectOptionData crsOption = new ObjectOptionData(crs.Title, crs);
+                        dropdownChildCrss.options.Add(crsOption);
                     }
                 }
 
@@ -381,12 +381,12 @@ namespace Assets.SurveyViewer.View
                                 if (!addedHeader)
                                 {
                                     addedHeader = true;
-                                    ObjectOptionData optionData1 = new ObjectOptionData("--Unlinked CRSs--", null);
-                                    dropdownChildCrss.options.Add(optionData1);
+                                    ObjectOptionData headerOption = new ObjectOptionData("--Unlinked CRSs--", null);
+                                    dropdownChildCrss.options.Add(headerOption);
                                 }
 
-                                ObjectOptionData optionData2 = new ObjectOptionData(crs.Title, crs);
-                                dropdownChildCrss.options.Add(optionData2);
+                                ObjectOptionData crsOption = new ObjectOptionData(crs.Title, crs);
+                                dropdownChildCrss.options.Add(crsOption);
                             }
                         }
                     }
@@ -400,12 +400,12 @@ namespace Assets.SurveyViewer.View
                         if (!addedHeader)
                         {
                             addedHeader = true;
-                            ObjectOptionData optionData1 = new ObjectOptionData("--Orphaned CRSs--", null);
-                            dropdownChildCrss.options.Add(optionData1);
+                            ObjectOptionData headerOption = new ObjectOptionData("--Orphaned CRSs--", null);
+                            dropdownChildCrss.options.Add(headerOption);
                         }
 
-                        ObjectOptionData optionData2 = new ObjectOptionData(crs.Title, crs);
-                        dropdownChildCrss.options.Add(optionData2);
+                        ObjectOptionData crsOption = new ObjectOptionData(crs.Title, crs);
+                        dropdownChildCrss.options.Add(crsOption);
                     }
                 }
 
