@@ -140,9 +140,9 @@ namespace Assets.SurveyViewer.View
                         title = "[Native CRS] " + ViewerModel.Instance.CurrentMeta.Title;
                     }
 
-                    var t = new ObjectOptionData(title, c, c.IsLocked ? imageItemLocked.sprite : null);
+                    var option = new ObjectOptionData(title, c, c.IsLocked ? imageItemLocked.sprite : null);
 
-                    dropdownCRS.options.Add(t);
+                    dropdownCRS.options.Add(option);
 
                     // Matched by CrsId, not by reference, so a CurrentCrs object rebuilt elsewhere
                     // still finds its entry; with no match crsIndex stays 0 and the first CRS is
