@@ -34,9 +34,9 @@ namespace Assets.SurveyViewer.Annotations
 
         }
 
-        public Vector3 GetAnnotationUnityPosition(Vector3 vector3, Annotation annotation)
+        public Vector3 GetAnnotationUnityPosition(Vector3 position, Annotation annotation)
         {
-            return ModelMaths.ModelToUnityPosition(ConvertAnnotationPositionToCurrentModelCrs(vector3, annotation));
+            return ModelMaths.ModelToUnityPosition(ConvertAnnotationPositionToCurrentModelCrs(position, annotation));
         }
 
 
