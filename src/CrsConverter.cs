@@ -274,10 +274,10 @@ public static class CrsConverter
     
     public static string FloatFeetToFeetInchesString(float number)
     {
-        float convert = (float)Math.Round(Math.Abs(number) * 12.0f, 1, MidpointRounding.AwayFromZero);
+        float totalInches = (float)Math.Round(Math.Abs(number) * 12.0f, 1, MidpointRounding.AwayFromZero);
         //Calculate feet value by rounding down modulus remainder
-        int feet = (int)((convert - convert % 12) / 12);
-        float inches = convert - ((12) * feet);
+        int feet = (int)((totalInches - totalInches % 12) / 12);
+        float inches = totalInches - ((12) * feet);
         if (number < 0)
         {
           return $"-{feet}'{inches:n1}\"";
