@@ -19,14 +19,14 @@ public class CrsTransformStepTranslateUi : CrsTransformStepUi
     {
         CRSTransformStep step;
 
-        Vector3 translat;
+        Vector3 translation;
         // Text that VectorUtil cannot read gives null; unlike scale, every parsed vector is
         // accepted, including all zeros.
-        if (VectorUtil.TryParse(inputTranslate.text, out translat))
+        if (VectorUtil.TryParse(inputTranslate.text, out translation))
         {
             step = new TranslateTransformStep()
             {
-                Translation = translat,
+                Translation = translation,
             };
 
             return step;
