@@ -276,8 +276,7 @@ namespace Assets.SurveyViewer.View
         {
             // Makes the dropped row editable, so a row dragged in from the read-only palette can
             // be filled in.
-            var ctui = item.DroppedObject.GetComponent<CrsTransformStepUi>();
-            ctui.IsEditable = true;
+            item.DroppedObject.GetComponent<CrsTransformStepUi>().IsEditable = true;
             Debug.Log("Item added to index " + item.ToIndex);
         }
 

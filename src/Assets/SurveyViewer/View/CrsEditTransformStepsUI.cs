@@ -162,8 +162,7 @@ namespace Assets.SurveyViewer.View
         {
             // The dropped row becomes editable so a row taken from the read-only palette can be
             // filled in.
-            var ctui = item.DroppedObject.GetComponent<CrsTransformStepUi>();
-            ctui.IsEditable = true;
+            item.DroppedObject.GetComponent<CrsTransformStepUi>().IsEditable = true;
             Debug.Log("Item added to index " + item.ToIndex);
         }
 
