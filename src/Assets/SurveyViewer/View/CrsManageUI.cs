@@ -210,11 +210,9 @@ namespace Assets.SurveyViewer.View
 
         private void LoadTransforms()
         {
-            CrsTransformStepUi[] lis = listTransforms.Content.GetComponentsInChildren<CrsTransformStepUi>();
-
-            foreach (var LI in lis)
+            foreach (var item in listTransforms.Content.GetComponentsInChildren<CrsTransformStepUi>())
             {
-                Destroy(LI.gameObject);
+                Destroy(item.gameObject);
             }
 
             if (dropdownChildCrss.options.Count > 0)
