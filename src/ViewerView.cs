@@ -383,11 +383,11 @@ using PubSub;
                         Hub.Default.Publish(new SetOrthoHeight() { Size = viewheight / 2f });
                     }
 
-                    Ray ray2 = new Ray(Camera.main.transform.position,
+                    Ray backwardRay = new Ray(Camera.main.transform.position,
                                        -Camera.main.transform.forward);
 
 
-                    GetCamera().transform.position = ray2.GetPoint(10000f);
+                    GetCamera().transform.position = backwardRay.GetPoint(10000f);
                 }
                 else {
 
@@ -397,14 +397,14 @@ using PubSub;
                     //  so considering 60 part of equilateral triangle, 
                     //  we can know the half base of the equilateral triangle from the height.
                     //  That means that we can get half width (distance) from center to edge of current view.
-                    float distance2 = GetCamera().orthographicSize / Mathf.Tan(GetCamera().fieldOfView * 0.5f * Mathf.Deg2Rad);
+                    float distance = GetCamera().orthographicSize / Mathf.Tan(GetCamera().fieldOfView * 0.5f * Mathf.Deg2Rad);
 
 
                     Ray ray = new Ray(Camera.main.transform.position, Camera.main.transform.forward);
                     var closestPoint = ModelMaths.ClosestPointOnLine(GetCamera().transform.position, ray.GetPoint(10000000f),
                                                ModelMaths.GetBoundingBox(ViewerModel.Instance.CurrentModel).center);
-                    Ray ray2 = new Ray(closestPoint, -Camera.main.transform.forward);
-                    GetCamera().transform.position = ray2.GetPoint(distance2);
+                    Ray backwardRay = new Ray(closestPoint, -Camera.main.transform.forward);
+                    GetCamera().transform.position = backwardRay.GetPoint(distance);
                 }
 
                 SaveCameraToNativePosition();
@@ -431,16 +431,16 @@ using PubSub;
 
 
             Gizmos.color = Color.blue;
-            Vector3 pos1 = GetCamera().transform.forward;
-            Gizmos.DrawLine(Camera.main.transform.position, Camera.main.transform.position + pos1 * 10f);
+            Vector3 forward = GetCamera().transform.forward;
+            Gizmos.DrawLine(Camera.main.transform.position, Camera.main.transform.position + forward * 10f);
 
             Gizmos.color = Color.red;
-            Vector3 pos2 = GetCamera().transform.right;
-            Gizmos.DrawLine(Camera.main.transform.position, Camera.main.transform.position + pos2 * 10f);
+            Vector3 right = GetCamera().transform.right;
+            Gizmos.DrawLine(Camera.main.transform.position, Camera.main.transform.position + right * 10f);
 
             Gizmos.color = Color.green;
-            Vector3 pos3 = GetCamera().transform.up;
-            Gizmos.DrawLine(Camera.main.transform.position, Camera.main.transform.position + pos3 * 10f);
+            Vector3 up = GetCamera().transform.up;
+            Gizmos.DrawLine(Camera.main.transform.position, Camera.main.transform.position + up * 10f);
         }
 
         public void UpdateModel() {
