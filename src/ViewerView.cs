@@ -898,16 +898,16 @@ using PubSub;
         }
 
         public void SetCameraView(CameraView cameraView) {
-            var viewChange = ModelMaths.GetBoundingBox(ViewerModel.Instance.CurrentModel);
+            var bounds = ModelMaths.GetBoundingBox(ViewerModel.Instance.CurrentModel);
 
-            var centre = viewChange.center;
+            var centre = bounds.center;
             var viewPos = new Vector3();
             var viewRot = new Vector3();
             String message = "";
             switch (cameraView) {
                 case CameraView.top:
                     viewPos.x = centre.x;
-                    viewPos.y = centre.y + (viewChange.size.y / 2) + GetCameraDistanceToFillScreen(cameraView);
+                    viewPos.y = centre.y + (bounds.size.y / 2) + GetCameraDistanceToFillScreen(cameraView);
                     viewPos.z = centre.z;
 
                     viewRot.x = 90f;
@@ -920,7 +920,7 @@ using PubSub;
 
                 case CameraView.bottom:
                     viewPos.x = centre.x;
-                    viewPos.y = centre.y - (viewChange.size.y / 2) - GetCameraDistanceToFillScreen(cameraView);
+                    viewPos.y = centre.y - (bounds.size.y / 2) - GetCameraDistanceToFillScreen(cameraView);
                     viewPos.z = centre.z;
 
                     viewRot.x = -90;
@@ -930,7 +930,7 @@ using PubSub;
                     break;
 
                 case CameraView.front:
-                    viewPos.x = centre.x + (viewChange.size.x / 2) + GetCameraDistanceToFillScreen(cameraView);
+                    viewPos.x = centre.x + (bounds.size.x / 2) + GetCameraDistanceToFillScreen(cameraView);
                     viewPos.y = centre.y;
                     viewPos.z = centre.z;
 
@@ -942,7 +942,7 @@ using PubSub;
                     break;
 
                 case CameraView.back:
-                    viewPos.x = centre.x - (viewChange.size.x / 2) - GetCameraDistanceToFillScreen(cameraView);
+                    viewPos.x = centre.x - (bounds.size.x / 2) - GetCameraDistanceToFillScreen(cameraView);
                     viewPos.y = centre.y;
                     viewPos.z = centre.z;
 
@@ -956,7 +956,7 @@ using PubSub;
                 case CameraView.left:
                     viewPos.x = centre.x;
                     viewPos.y = centre.y;
-                    viewPos.z = centre.z - (viewChange.size.z / 2) - GetCameraDistanceToFillScreen(cameraView);
+                    viewPos.z = centre.z - (bounds.size.z / 2) - GetCameraDistanceToFillScreen(cameraView);
 
                     viewRot.x = 0;
                     viewRot.y = 0;
@@ -968,7 +968,7 @@ using PubSub;
                 case CameraView.right:
                     viewPos.x = centre.x;
                     viewPos.y = centre.y;
-                    viewPos.z = centre.z + (viewChange.size.z / 2) + GetCameraDistanceToFillScreen(cameraView);
+                    viewPos.z = centre.z + (bounds.size.z / 2) + GetCameraDistanceToFillScreen(cameraView);
 
                     viewRot.x = 0f;
                     viewRot.y = -180f;
