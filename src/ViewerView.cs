@@ -1292,7 +1292,7 @@ using PubSub;
             String message;
 
             if (Persistence.Instance.Settings.DisplayUnits == LengthUnit.footInches &&
-                ViewerModel.Instance.CurrentCrs.Unit != 0)
+                ViewerModel.Instance.CurrentCrs.Unit != LengthUnit.undefined)
             {
 
 
