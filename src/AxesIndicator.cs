@@ -17,8 +17,8 @@ public class AxesIndicator : MonoBehaviour
     // Update is called once per frame
     void LateUpdate()
     {
-        var topLeftScreen = new Vector3(0.5f, 0.5f, 1); 
-        var topLeftWorld = myCamera.ViewportToWorldPoint(topLeftScreen);
-        this.transform.position = topLeftWorld;
+        var viewportCentre = new Vector3(0.5f, 0.5f, 1); 
+        var viewCentreInWorld = myCamera.ViewportToWorldPoint(viewportCentre);
+        this.transform.position = viewCentreInWorld;
     }
 }
