@@ -383,11 +383,11 @@ using PubSub;
                         Hub.Default.Publish(new SetOrthoHeight() { Size = viewheight / 2f });
                     }
 
-                    Ray ray2 = new Ray(Camera.main.transform.position,
+                    Ray backwardRay = new Ray(Camera.main.transform.position,
                                        -Camera.main.transform.forward);
 
 
-                    GetCamera().transform.position = ray2.GetPoint(10000f);
+                    GetCamera().transform.position = backwardRay.GetPoint(10000f);
                 }
                 else {
 
@@ -397,14 +397,14 @@ using PubSub;
                     //  so considering 60 part of equilateral triangle, 
                     //  we can know the half base of the equilateral triangle from the height.
                     //  That means that we can get half width (distance) from center to edge of current view.
-                    float distance2 = GetCamera().orthographicSize / Mathf.Tan(GetCamera().fieldOfView * 0.5f * Mathf.Deg2Rad);
+                    float distance = GetCamera().orthographicSize / Mathf.Tan(GetCamera().fieldOfView * 0.5f * Mathf.Deg2Rad);
 
 
                     Ray ray = new Ray(Camera.main.transform.position, Camera.main.transform.forward);
                     var closestPoint = ModelMaths.ClosestPointOnLine(GetCamera().transform.position, ray.GetPoint(10000000f),
                                                ModelMaths.GetBoundingBox(ViewerModel.Instance.CurrentModel).center);
-                    Ray ray2 = new Ray(closestPoint, -Camera.main.transform.forward);
-                    GetCamera().transform.position = ray2.GetPoint(distance2);
+                    Ray backwardRay = new Ray(closestPoint, -Camera.main.transform.forward);
+                    GetCamera().transform.position = backwardRay.GetPoint(distance);
                 }
 
                 SaveCameraToNativePosition();
@@ -431,16 +431,16 @@ using PubSub;
 
 
             Gizmos.color = Color.blue;
-            Vector3 pos1 = GetCamera().transform.forward;
-            Gizmos.DrawLine(Camera.main.transform.position, Camera.main.transform.position + pos1 * 10f);
+            Vector3 forward = GetCamera().transform.forward;
+            Gizmos.DrawLine(Camera.main.transform.position, Camera.main.transform.position + forward * 10f);
 
             Gizmos.color = Color.red;
-            Vector3 pos2 = GetCamera().transform.right;
-            Gizmos.DrawLine(Camera.main.transform.position, Camera.main.transform.position + pos2 * 10f);
+            Vector3 right = GetCamera().transform.right;
+            Gizmos.DrawLine(Camera.main.transform.position, Camera.main.transform.position + right * 10f);
 
             Gizmos.color = Color.green;
-            Vector3 pos3 = GetCamera().transform.up;
-            Gizmos.DrawLine(Camera.main.transform.position, Camera.main.transform.position + pos3 * 10f);
+            Vector3 up = GetCamera().transform.up;
+            Gizmos.DrawLine(Camera.main.transform.position, Camera.main.transform.position + up * 10f);
         }
 
         public void UpdateModel() {
@@ -898,16 +898,16 @@ using PubSub;
         }
 
         public void SetCameraView(CameraView cameraView) {
-            var viewChange = ModelMaths.GetBoundingBox(ViewerModel.Instance.CurrentModel);
+            var bounds = ModelMaths.GetBoundingBox(ViewerModel.Instance.CurrentModel);
 
-            var centre = viewChange.center;
+            var centre = bounds.center;
             var viewPos = new Vector3();
             var viewRot = new Vector3();
             String message = "";
             switch (cameraView) {
                 case CameraView.top:
                     viewPos.x = centre.x;
-                    viewPos.y = centre.y + (viewChange.size.y / 2) + GetCameraDistanceToFillScreen(cameraView);
+                    viewPos.y = centre.y + (bounds.size.y / 2) + GetCameraDistanceToFillScreen(cameraView);
                     viewPos.z = centre.z;
 
                     viewRot.x = 90f;
@@ -920,7 +920,7 @@ using PubSub;
 
                 case CameraView.bottom:
                     viewPos.x = centre.x;
-                    viewPos.y = centre.y - (viewChange.size.y / 2) - GetCameraDistanceToFillScreen(cameraView);
+                    viewPos.y = centre.y - (bounds.size.y / 2) - GetCameraDistanceToFillScreen(cameraView);
                     viewPos.z = centre.z;
 
                     viewRot.x = -90;
@@ -930,7 +930,7 @@ using PubSub;
                     break;
 
                 case CameraView.front:
-                    viewPos.x = centre.x + (viewChange.size.x / 2) + GetCameraDistanceToFillScreen(cameraView);
+                    viewPos.x = centre.x + (bounds.size.x / 2) + GetCameraDistanceToFillScreen(cameraView);
                     viewPos.y = centre.y;
                     viewPos.z = centre.z;
 
@@ -942,7 +942,7 @@ using PubSub;
                     break;
 
                 case CameraView.back:
-                    viewPos.x = centre.x - (viewChange.size.x / 2) - GetCameraDistanceToFillScreen(cameraView);
+                    viewPos.x = centre.x - (bounds.size.x / 2) - GetCameraDistanceToFillScreen(cameraView);
                     viewPos.y = centre.y;
                     viewPos.z = centre.z;
 
@@ -956,7 +956,7 @@ using PubSub;
                 case CameraView.left:
                     viewPos.x = centre.x;
                     viewPos.y = centre.y;
-                    viewPos.z = centre.z - (viewChange.size.z / 2) - GetCameraDistanceToFillScreen(cameraView);
+                    viewPos.z = centre.z - (bounds.size.z / 2) - GetCameraDistanceToFillScreen(cameraView);
 
                     viewRot.x = 0;
                     viewRot.y = 0;
@@ -968,7 +968,7 @@ using PubSub;
                 case CameraView.right:
                     viewPos.x = centre.x;
                     viewPos.y = centre.y;
-                    viewPos.z = centre.z + (viewChange.size.z / 2) + GetCameraDistanceToFillScreen(cameraView);
+                    viewPos.z = centre.z + (bounds.size.z / 2) + GetCameraDistanceToFillScreen(cameraView);
 
                     viewRot.x = 0f;
                     viewRot.y = -180f;
@@ -1292,7 +1292,7 @@ using PubSub;
             String message;
 
             if (Persistence.Instance.Settings.DisplayUnits == LengthUnit.footInches &&
-                ViewerModel.Instance.CurrentCrs.Unit != 0)
+                ViewerModel.Instance.CurrentCrs.Unit != LengthUnit.undefined)
             {
 
 
