@@ -57,22 +57,22 @@ public class GizmoNormalPoint : MonoBehaviour
         {
             OnDisableMouse.Invoke(true);
 
-            RaycastHit hitPlane;
+            RaycastHit surfaceHit;
             var pos = Input.mousePosition;
             var ray = Camera.main.ScreenPointToRay(pos);
 
             // restrict movement to project onto a visible model surface only
 
             int layerMask = LayerMask.GetMask("Models");
-            if (Physics.Raycast(ray, out hitPlane, float.MaxValue, layerMask))
+            if (Physics.Raycast(ray, out surfaceHit, float.MaxValue, layerMask))
             {
-                transform.position = hitPlane.point;
-                transform.forward = -hitPlane.normal; // the gizmo h stands for handle so a positive z in the gizmo points into the model and not out
+                transform.position = surfaceHit.point;
+                transform.forward = -surfaceHit.normal; // the gizmo h stands for handle so a positive z in the gizmo points into the model and not out
             }
 
             if (Input.GetMouseButtonUp(0))
             {
-                SetFalse();
+                EndDrag();
             }
 
             if (transform.position != lastPos)
@@ -89,7 +89,7 @@ public class GizmoNormalPoint : MonoBehaviour
         lastPos = pos; // update last pos to prevent a move event being triggered here
     }
 
-    void SetFalse()
+    void EndDrag()
     {
         dragging = false;
         OnDisableMouse.Invoke(false);

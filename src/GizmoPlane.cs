@@ -56,8 +56,8 @@ public class GizmoPlane : MonoBehaviour
         {
             ray = Camera.main.ScreenPointToRay(Input.mousePosition);
             dragplane = new Plane();
-            int layerindex = LayerMask.GetMask("GizmoPlane");
-            if (Physics.Raycast(ray, out hit, float.MaxValue, layerindex))
+            int layerMask = LayerMask.GetMask("GizmoPlane");
+            if (Physics.Raycast(ray, out hit, float.MaxValue, layerMask))
             {
                 hitvector = hit.point - transform.position;
                 if (hit.collider == xAxis)
@@ -137,7 +137,7 @@ public class GizmoPlane : MonoBehaviour
 
             if (Input.GetMouseButtonUp(0))
             {
-                SetFalse();
+                EndDrag();
             }
 
             if (transform.position != lastPos)
@@ -148,7 +148,7 @@ public class GizmoPlane : MonoBehaviour
         }
     }
 
-    void SetFalse()
+    void EndDrag()
     {
         dragging = false;
         OnDisableMouse.Invoke(false);

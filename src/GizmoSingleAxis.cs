@@ -46,8 +46,8 @@ public class GizmoSingleAxis : MonoBehaviour
         if (Input.GetMouseButtonDown(0))
         {
             Ray ray = Camera.main.ScreenPointToRay(Input.mousePosition);
-            int layerindex = LayerMask.GetMask("GizmoSingleAxis");
-            if (Physics.Raycast(ray, out RaycastHit hit, float.MaxValue, layerindex))
+            int layerMask = LayerMask.GetMask("GizmoSingleAxis");
+            if (Physics.Raycast(ray, out RaycastHit hit, float.MaxValue, layerMask))
             {
                 if (hit.collider == axis)
                 {
@@ -75,7 +75,7 @@ public class GizmoSingleAxis : MonoBehaviour
 
             if (Input.GetMouseButtonUp(0))
             {
-                SetFalse();
+                EndDrag();
                 return;
             }
 
@@ -88,7 +88,7 @@ public class GizmoSingleAxis : MonoBehaviour
         lastPos = pos;
     }
 
-    void SetFalse()
+    void EndDrag()
     {
         dragging = false;
     }
