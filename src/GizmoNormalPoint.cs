@@ -58,8 +58,7 @@ public class GizmoNormalPoint : MonoBehaviour
             OnDisableMouse.Invoke(true);
 
             RaycastHit surfaceHit;
-            var pos = Input.mousePosition;
-            var ray = Camera.main.ScreenPointToRay(pos);
+            var ray = Camera.main.ScreenPointToRay(Input.mousePosition);
 
             // restrict movement to project onto a visible model surface only
 
