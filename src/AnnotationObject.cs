@@ -132,12 +132,12 @@ public class AnnotationObject : MonoBehaviour
                     this.CloseNotes();
             }
 
-            Vector3[] corners2 = new Vector3[4];
-            (panelButton.GetComponent<RectTransform>()).GetWorldCorners(corners2);
-            Rect rect2 = new Rect(corners2[0], corners2[2] - corners2[0]);
+            Vector3[] buttonCorners = new Vector3[4];
+            (panelButton.GetComponent<RectTransform>()).GetWorldCorners(buttonCorners);
+            Rect buttonRect = new Rect(buttonCorners[0], buttonCorners[2] - buttonCorners[0]);
             // Checked every frame, so the hover label hides as soon as the mouse leaves the
             // button's rect.
-            if (!rect2.Contains(UnityEngine.Input.mousePosition))
+            if (!buttonRect.Contains(UnityEngine.Input.mousePosition))
             {
                 panelHover.SetActive(false);
                 IsDisplaying = false;
