@@ -567,26 +567,26 @@ public class AnnotationShapeEditor :  MonoBehaviour
             InputAnnotationHover.text = currentAnnotation.HoverLabel;
             InputAnnotationHtml.text = currentAnnotation.Html;
 
-            var tri = PanelTextColour.GetComponent<Image>();
-            if(tri != null)
+            var swatch = PanelTextColour.GetComponent<Image>();
+            if(swatch != null)
             {
                 var col = Color.black;
-                if(ColorUtility.TryParseHtmlString("#" + currentAnnotation.ForegroundColour, out Color col2 ))
+                if(ColorUtility.TryParseHtmlString("#" + currentAnnotation.ForegroundColour, out Color parsedColour ))
                 {
-                    col = col2;
+                    col = parsedColour;
                 }
-                tri.color = col;
+                swatch.color = col;
             }
 
-            tri = PanelLabelColour.GetComponent<Image>();
-            if (tri != null)
+            swatch = PanelLabelColour.GetComponent<Image>();
+            if (swatch != null)
             {
                 var col = Color.white;
-                if (ColorUtility.TryParseHtmlString("#" + currentAnnotation.BackgroundColour, out Color col2))
+                if (ColorUtility.TryParseHtmlString("#" + currentAnnotation.BackgroundColour, out Color parsedColour))
                 {
-                    col = col2;
+                    col = parsedColour;
                 }
-                tri.color = col;
+                swatch.color = col;
             }
 
             buttonLock.gameObject.SetActive(!currentAnnotation.IsLocked && ViewerModel.Instance.CurrentUser.HasPermission(User.PermissionsAllowLockingUnLocking));
@@ -621,10 +621,10 @@ public class AnnotationShapeEditor :  MonoBehaviour
     {
         ToggleIsClosed.isOn = shape.IsClosed;
         ToggleIsFilled.isOn = shape.IsFilled;
-        var tri = PanelShapeColour.GetComponent<Image>();
-        if (tri != null)
+        var swatch = PanelShapeColour.GetComponent<Image>();
+        if (swatch != null)
         {
-            tri.color = shape.Colour;
+            swatch.color = shape.Colour;
         }
         
         InputLineThickness.text = shape.LineThickness.ToString();
@@ -965,9 +965,9 @@ public class AnnotationShapeEditor :  MonoBehaviour
         if (currentAnnotation != null)
         {
             var col = Color.black;
-            if (ColorUtility.TryParseHtmlString("#" + currentAnnotation.ForegroundColour, out Color col2))
+            if (ColorUtility.TryParseHtmlString("#" + currentAnnotation.ForegroundColour, out Color parsedColour))
             {
-                col = col2;
+                col = parsedColour;
             }
             picker.onColourChanged.RemoveAllListeners();
             picker.CurrentColor = col;
@@ -978,10 +978,10 @@ public class AnnotationShapeEditor :  MonoBehaviour
                 changesMade = true;
                 Debug.Log("Setannfore");
                 currentAnnotation.gameObject.GetComponent<AnnotationObject>().SetAnnotation(currentAnnotation);
-                var tri = PanelTextColour.GetComponent<Image>();
-                if (tri != null)
+                var swatch = PanelTextColour.GetComponent<Image>();
+                if (swatch != null)
                 {
-                    tri.color = picker.CurrentColor;
+                    swatch.color = picker.CurrentColor;
                 }
             });
         }
@@ -991,9 +991,9 @@ public class AnnotationShapeEditor :  MonoBehaviour
         if (currentAnnotation != null)
         {
             var col = Color.black;
-            if (ColorUtility.TryParseHtmlString("#" + currentAnnotation.BackgroundColour, out Color col2))
+            if (ColorUtility.TryParseHtmlString("#" + currentAnnotation.BackgroundColour, out Color parsedColour))
             {
-                col = col2;
+                col = parsedColour;
             }
             picker.onColourChanged.RemoveAllListeners();
             picker.CurrentColor = col;
@@ -1005,10 +1005,10 @@ public class AnnotationShapeEditor :  MonoBehaviour
                 changesMade = true;
                 Debug.Log("Setanback");
                 currentAnnotation.gameObject.GetComponent<AnnotationObject>().SetAnnotation(currentAnnotation);
-                var tri = PanelLabelColour.GetComponent<Image>();
-                if (tri != null)
+                var swatch = PanelLabelColour.GetComponent<Image>();
+                if (swatch != null)
                 {
-                    tri.color = picker.CurrentColor;
+                    swatch.color = picker.CurrentColor;
                 }
             });
         }
@@ -1029,10 +1029,10 @@ public class AnnotationShapeEditor :  MonoBehaviour
                 changesMade = true;
                 Debug.Log("Setshapecol");
                 UpdateShapeObjects(currentAnnotation);
-                var tri = PanelShapeColour.GetComponent<Image>();
-                if (tri != null)
+                var swatch = PanelShapeColour.GetComponent<Image>();
+                if (swatch != null)
                 {
-                    tri.color = picker.CurrentColor;
+                    swatch.color = picker.CurrentColor;
                 }
             });
         }
