@@ -223,9 +223,9 @@ public class Plot3dPoly : MonoBehaviour
                     {
                         int[] adjustedTriangles = new int[] { triangles[from], newVertex, triangles[cross], newVertex, triangles[to], triangles[cross] };
 
-                        for (int j2 = i; j2 < i + 3; j2++)
+                        for (int k = i; k < i + 3; k++)
                         {
-                            triangles[j2] = -1;
+                            triangles[k] = -1;
                         }
                         return adjustedTriangles;
                     }
@@ -278,7 +278,7 @@ public class Plot3dPoly : MonoBehaviour
             int currentPoint = firstOkayPoint;
             bool idling = false;
             int missingStart = -1;
-            int missingEnd = -1;
+            int missingCount = -1;
             bool first = true;
             while (true)
             {
@@ -288,11 +288,11 @@ public class Plot3dPoly : MonoBehaviour
                     {
                         missingStart = currentPoint;
                         idling = true;
-                        missingEnd = 1;
+                        missingCount = 1;
                     }
                     else
                     {
-                        missingEnd++;
+                        missingCount++;
                     }
                 }
                 else
@@ -306,9 +306,9 @@ public class Plot3dPoly : MonoBehaviour
                             startBase = newPoints.Count - 1;
                         }
 
-                        for (int j = 0; j < missingEnd; j++)
+                        for (int j = 0; j < missingCount; j++)
                         {
-                            float diff = 1f / (1f + missingEnd);
+                            float diff = 1f / (1f + missingCount);
                             int missingIndex = (missingStart + j) % newPoints.Count;
                             newPoints[missingIndex] = Vector3.Lerp(newPoints[startBase], newPoints[currentPoint], (j + 1) * diff);
                             DebugExtension.DebugPoint(newPoints[missingIndex], Color.magenta, 0.2f, debugLineDuration, false);
